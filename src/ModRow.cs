@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+using System.Windows;
+
+namespace JalsaNex
+{
+    /// <summary>One row of the Mods tab: a header for a kind of files or one mod.</summary>
+    public sealed class ModRow
+    {
+        /// <summary>
+        /// Set on a kind header row.
+        /// </summary>
+        public string Group { get; set; }
+        public string Name { get; set; }
+        public string Sub { get; set; }
+        public string Right { get; set; }
+        public string Icon { get; set; }
+        public bool On { get; set; }
+        public object Item { get; set; }
+        /// <summary>The kinds of file a mod brings.</summary>
+        public List<string> Kinds { get; set; }
+    }
+}
