@@ -9,6 +9,17 @@ using System.Text.RegularExpressions;
 namespace JalsaNex
 {
     /// <summary>
+    /// A SOAP fault or no answer from the router: Code is the UPnP errorCode, the HTTP status, or 0
+    /// when nothing answered.
+    /// </summary>
+    public sealed class UpnpException : Exception
+    {
+        public readonly int Code;
+
+        public UpnpException(string message, int code) : base(message) { Code = code; }
+    }
+
+    /// <summary>
     /// Finds a UPnP Internet gateway and manages UDP port mappings on it through SOAP calls to its
     /// WAN connection service.
     /// </summary>
