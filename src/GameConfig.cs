@@ -330,7 +330,7 @@ namespace JalsaNex
             int at = Calls.FindIndex(c => isRemap(c) && Read(c.Arguments[0]) == action);
             if (at < 0) at = Calls.FindLastIndex(c => isRemap(c)) + 1;
             // A file with no remap at all has nowhere to place them, so nothing is changed.
-            if (at <= 0) throw new InvalidDataException("config.qvm has no key bindings");
+            if (!Calls.Exists(c => isRemap(c))) throw new InvalidDataException("config.qvm has no key bindings");
 
             List<Call> kept = new List<Call>();
             int insert = -1;

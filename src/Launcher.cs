@@ -142,7 +142,7 @@ namespace JalsaNex {
 			var extra = "";
 			try {
 				Renderer.WriteMode(GameFolder, kind);
-				if (kind == Renderer.Kind.Direct3D8) {
+				if (kind == Renderer.Kind.Sachal) {
 					Renderer.WriteVSyncDefault(GameFolder);
 				}
 			} catch (IOException) {
@@ -151,7 +151,7 @@ namespace JalsaNex {
 			} catch (UnauthorizedAccessException) {}
 			// The renderer mode is still written in this case; the launch goes ahead and only the
 			// note warns.
-			if (kind == Renderer.Kind.Direct3D8 && !Renderer.Supported(GameFolder)) {
+			if (kind == Renderer.Kind.Sachal && !Renderer.Supported(GameFolder)) {
 				extra = " (Direct3D 8: Jordan's DX11 needs a newer Seltavo DLL)";
 			}
 			if (!Settings.GraphicsFix) {

@@ -128,7 +128,7 @@ namespace JalsaNex
             market = new MarketView(launcher);
             mods = new ModsView(launcher);
             maps = new MapsView(launcher, () => windowedBox.IsChecked == true,
-                map => { navMultiplayer.IsChecked = true; play.Search(map); });
+                map => { OpenTab("TabServers"); play.Search(map); });
             config = new ConfigView(launcher, () => windowedBox.IsChecked == true, ConfigView.Page.Game);
             graphicsPage = new ConfigView(launcher, () => windowedBox.IsChecked == true, ConfigView.Page.Graphics);
             controlsPage = new ConfigView(launcher, () => windowedBox.IsChecked == true, ConfigView.Page.Controls);

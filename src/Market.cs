@@ -130,7 +130,7 @@ namespace JalsaNex
             if (!IdPattern.IsMatch(mod.Id)) return "the id must be lower case letters, digits, dots, dashes or underscores";
             if (mod.Name.Length == 0) return "no name";
             if (mod.FromDownloads && hasDownload) return "it has both a download and a Nexus file";
-            if (!hasDownload) return mod.Page.Length > 0 || mod.FromDownloads ? null : "neither a download nor a page";
+            if (!hasDownload) return AllowedUrl(mod.Page) || mod.FromDownloads ? null : "neither a download nor a page";
             if (!AllowedUrl(mod.Download)) return "the download must be an https link";
             if (!Sha256Pattern.IsMatch(mod.Sha256)) return "the download has no valid sha256";
             if (mod.Size <= 0 || mod.Size > MaxDownloadBytes) return "the download has no valid size";

@@ -219,11 +219,12 @@ namespace JalsaNex {
                 if (polled != addresses[i]) { insideOf[polled] = addresses[i]; addresses[i] = polled; }
             }
             HashSet<IPEndPoint> answered = new HashSet<IPEndPoint>();
+            int replies = 0;
             if (addresses.Count > 0) {
                 // A background pass works in silence - the toolbar keeps saying whatever it was saying.
                 if (!background) launcher.OnUi(delegate { launcher.Status("Asking " + addresses.Count + " servers..."); });
                 GameSpy.QueryServers(addresses, 2000, delegate(ServerInfo info) {
-                    answered.Add(info.QueryAddress);
+                    if (answered.Add(info.QueryAddress)) replies++;
                     IPEndPoint listed;
                     if (insideOf.TryGetValue(info.QueryAddress, out listed)) {
                         info.ListedAddress = listed;
@@ -239,7 +240,7 @@ namespace JalsaNex {
                 if (!answered.Contains(favourite)) { ServerInfo quiet = ServerInfo.NoAnswer(favourite); received(quiet); }
             if (masterError != null) result = "Could not get the server list from " + master + " (" + masterError + ")." + (favourites.Count > 0 ? " Showing your favourites." : "");
             else if (addresses.Count == 0) result = master + " lists no servers.";
-            else result = answered.Count + " of " + addresses.Count + " servers answered (" + fromMaster + " from " + master + ").";
+            else result = replies + " of " + addresses.Count + " servers answered (" + fromMaster + " from " + master + ").";
             launcher.OnUi(delegate {
                 refreshing = false;
                 refreshButton.IsEnabled = true;
@@ -258,7 +259,8 @@ namespace JalsaNex {
                 if (!background) launcher.Status(result);
                 // This text shows only when no row is on screen; with servers present but filtered
                 // out, UpdateEmptyText explains the filters instead.
-                UpdateEmptyText(masterError != null ? "Could not reach the master server " + master + "." : master + " lists no servers.");
+                UpdateEmptyText(masterError != null ? "Could not reach the master server " + master + "."
+                    : fromMaster > 0 ? "None of the " + fromMaster + " servers " + master + " lists answered." : master + " lists no servers.");
             });
         }
 

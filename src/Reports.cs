@@ -162,7 +162,10 @@ namespace JalsaNex
                 byte[] bytes = new byte[read.Length - skipped];
                 int total = 0, got;
                 while (total < bytes.Length && (got = read.Read(bytes, total, bytes.Length - total)) > 0) total += got;
-                string text = GameSpy.Text.GetString(bytes, 0, total);
+                // The launcher's own error log is UTF-8 with a byte order mark; the game's files
+                // are Windows-1252.
+                bool own = string.Equals(Path.GetFullPath(path), Path.GetFullPath(LauncherErrorLog), StringComparison.OrdinalIgnoreCase);
+                string text = own ? Encoding.UTF8.GetString(bytes, 0, total).TrimStart('\uFEFF') : GameSpy.Text.GetString(bytes, 0, total);
                 // The skipped count is written first, so the one reading the report knows the log
                 // was cut.
                 return skipped > 0 ? "[first " + skipped + " bytes left out]" + Environment.NewLine + text : text;

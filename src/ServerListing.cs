@@ -84,6 +84,10 @@ namespace JalsaNex
             {
                 return null;
             }
+            catch (InvalidDataException)
+            {
+                return null;
+            }
             catch (TimeoutException)
             {
                 return null;
