@@ -503,12 +503,13 @@ namespace JalsaNex
             return o != null && o.TryGetValue(name, out value) ? value : null;
         }
 
-        /// <summary>The field as text, "" when it is missing or null.</summary>
         private static bool Flag(Dictionary<string, object> o, string name)
         {
-            return Value(o, name) is bool && (bool)Value(o, name);
+            object value = Value(o, name);
+            return value is bool && (bool)value;
         }
 
+        /// <summary>The field as text, "" when it is missing or null.</summary>
         private static string Text(Dictionary<string, object> o, string name)
         {
             object value = Value(o, name);
