@@ -32,6 +32,8 @@ namespace JalsaNex
         public string Address = "";
         public List<string> Favourites = new List<string>();
         public string Contact = "";
+        public string RelayAddress = "";
+        public string BanToken = "";
 
         /// <summary>
         /// The folder the launcher runs from; a launcher placed in the game folder finds the
@@ -70,6 +72,8 @@ namespace JalsaNex
             settings.Address = settings.Address ?? "";
             settings.Favourites = settings.Favourites ?? new List<string>();
             settings.Contact = settings.Contact ?? "";
+            settings.RelayAddress = settings.RelayAddress ?? "";
+            settings.BanToken = settings.BanToken ?? "";
             return settings;
         }
 
