@@ -468,7 +468,7 @@ namespace JalsaNex {
         } }
 
         private static readonly System.Text.RegularExpressions.Regex CodeLine =
-            new System.Text.RegularExpressions.Regex(@"^Exception code:\s*([0-9A-Fa-f]{8})\s*(\S*)",
+            new System.Text.RegularExpressions.Regex(@"^Exception code:\s*([0-9A-Fa-f]{8})[ \t]*(\S*)",
                 System.Text.RegularExpressions.RegexOptions.Multiline);
         private static readonly System.Text.RegularExpressions.Regex FaultLine =
             new System.Text.RegularExpressions.Regex(@"^Fault address:\s*([0-9A-Fa-f]{8})",
