@@ -47,5 +47,22 @@ namespace JalsaNex.Tests
             Assert.Equal(new[] { "[NX] Trin joined your server." }, arrivals.Update(clan, players, now));
             Assert.Empty(arrivals.Update(clan, players, now.AddMinutes(1)));
         }
+
+        [Fact]
+        public void ArrivalsNeedAClanAndRepeatOnlyAfterTenMinutes()
+        {
+            ClanInfo clan = new ClanInfo { Tag = "NX", Members = { "Neo" } };
+            ClanArrivals arrivals = new ClanArrivals();
+            DateTime now = DateTime.Now;
+            string[] none = { }, neo = { "[NX] Neo" };
+            arrivals.Update(clan, none, now);
+            Assert.Empty(arrivals.Update(null, neo, now));
+            arrivals.Update(clan, none, now);
+            Assert.Single(arrivals.Update(clan, neo, now));
+            arrivals.Update(clan, none, now);
+            Assert.Empty(arrivals.Update(clan, neo, now.AddMinutes(9)));
+            arrivals.Update(clan, none, now);
+            Assert.Single(arrivals.Update(clan, neo, now.AddMinutes(11)));
+        }
     }
 }
