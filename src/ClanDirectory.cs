@@ -397,7 +397,7 @@ namespace JalsaNex
             mine = standing;
             // The list shows the clan as it is now, before the next refresh.
             int i = list.FindIndex(c => c.Id == standing.Clan.Id);
-            if (i >= 0) list[i] = standing.Clan;
+            if (i >= 0) list[i] = standing.Clan; else list.Add(standing.Clan);
             try
             {
                 Directory.CreateDirectory(Reports.DataFolder);
