@@ -713,7 +713,7 @@ namespace JalsaNex
                         reachable = opened.Probe(at.Port, ProbeWaitMs);
                     }
                 }
-                catch (Exception e) when (e is RelayException || e is IOException || e is UnauthorizedAccessException)
+                catch (Exception e) when (e is RelayException || e is SocketException || e is IOException || e is UnauthorizedAccessException)
                 {
                     error = e.Message;
                 }
