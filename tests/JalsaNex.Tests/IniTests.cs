@@ -7,11 +7,6 @@ namespace JalsaNex.Tests
 {
     public class IniTests
     {
-        static string Read(string game, string name)
-        {
-            return File.ReadAllText(Path.Combine(game, name));
-        }
-
         [Fact]
         public void FrameLimitBeforeLaunch()
         {
@@ -20,10 +15,10 @@ namespace JalsaNex.Tests
             // As the launcher prepares a launch: the no-cap goes to the monitor rate, then the
             // rate the screen lacks is reset and taken by the cap.
             Assert.True(FrameLimit.Prepare(game, false));
-            Assert.Contains("MaxRenderFPS = -1 ; 0 is no cap\r\n", Read(game, "IGI2Patch.ini"));
+            Assert.Contains("MaxRenderFPS = -1 ; 0 is no cap\r\n", Temp.Read(game, "IGI2Patch.ini"));
             Assert.Equal("75 FPS, v-sync off: the screen has no 75 Hz", FrameLimit.PrepareRefresh(game, new[] { 60, 144 }, false));
             Assert.Equal("[NewFPSLimiterPatch]\r\nMaxRenderFPS = 75 ; 0 is no cap\r\n[RefreshRatePatch]\r\nFullScreenRefreshRate=0\r\nFullscreenVSyncMode=0\r\n",
-                Read(game, "IGI2Patch.ini"));
+                Temp.Read(game, "IGI2Patch.ini"));
         }
 
         [Fact]
@@ -33,7 +28,7 @@ namespace JalsaNex.Tests
             Assert.True(Renderer.WriteMode(game, Renderer.Kind.Sachal));
             Assert.True(Renderer.WriteVSyncDefault(game));
             Assert.False(Renderer.WriteVSyncDefault(game));
-            Assert.Equal("[Renderer]\nMode=dx11\nVSync=1\n\n[Water]\nBetaWater=1\n", Read(game, @"plugins\igi2_unified.ini"));
+            Assert.Equal("[Renderer]\nMode=dx11\nVSync=1\n\n[Water]\nBetaWater=1\n", Temp.Read(game, @"plugins\igi2_unified.ini"));
         }
 
         [Fact]
@@ -72,7 +67,7 @@ namespace JalsaNex.Tests
             Assert.False(ini.Set("a", "k", "4"));
             Assert.False(ini.Set("C", "k", "4"));
             ini.Save();
-            Assert.Equal("[A]\nk=1\n[B]\nk=2\n[a]\nK=4\n", Read(game, "a.ini"));
+            Assert.Equal("[A]\nk=1\n[B]\nk=2\n[a]\nK=4\n", Temp.Read(game, "a.ini"));
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -11,12 +10,6 @@ namespace JalsaNex.Tests
     public class MarketTests
     {
         static readonly byte[] Zip = { 1, 2, 3, 4, 5 };
-
-        static string Hash(byte[] data)
-        {
-            using (SHA256 sha = SHA256.Create())
-                return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "");
-        }
 
         /// <summary>A list of the entries given, written with ' for ".</summary>
         static List<MarketMod> Parse(List<string> skipped, params string[] entries)
@@ -44,7 +37,7 @@ namespace JalsaNex.Tests
             {
                 // The list's hash is upper case and the list starts with a byte order mark.
                 list = "{\"mods\":[{\"id\":\"night\",\"name\":\"Night\",\"version\":\"1.0\",\"download\":{\"url\":\"" + server.Address
-                    + "night.zip\",\"sha256\":\"" + Hash(Zip) + "\",\"size\":5}}]}";
+                    + "night.zip\",\"sha256\":\"" + GraphicsFix.Sha256(Zip).ToUpperInvariant() + "\",\"size\":5}}]}";
                 MarketMod mod = Assert.Single(Market.Parse(Market.FetchList(server.Address + "mods.json"), new List<string>()));
                 long done = 0;
                 string zip = Market.Download(mod, Temp.Folder(), (got, total) => done = got);
@@ -121,7 +114,7 @@ namespace JalsaNex.Tests
             {
                 Func<string, string> refusal = name => Assert.Throws<MarketException>(() => Market.Download(new MarketMod
                 {
-                    Id = "m", Name = "M", Download = server.Address + name, Sha256 = Hash(Zip).ToLowerInvariant(), Size = 5,
+                    Id = "m", Name = "M", Download = server.Address + name, Sha256 = GraphicsFix.Sha256(Zip), Size = 5,
                 }, folder, (done, total) => { })).Message;
                 Assert.Equal("The server offers 6 B, the list says 5 B.", refusal("long"));
                 Assert.Equal("The download is larger than the list says.", refusal("more"));

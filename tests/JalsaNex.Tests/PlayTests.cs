@@ -26,11 +26,6 @@ namespace JalsaNex.Tests
                 + "\r\n[RefreshRatePatch]\r\nFullScreenRefreshRate=" + rate + "\r\nFullscreenVSyncMode=" + vsync + "\r\n");
         }
 
-        static string Read(string game, string name)
-        {
-            return File.ReadAllText(Path.Combine(game, name));
-        }
-
         /// <summary>A dgVoodoo zip: the dll under a backslashed path, and a conf.</summary>
         static byte[] Zip(byte[] dll)
         {
@@ -74,9 +69,9 @@ namespace JalsaNex.Tests
             Assert.Null(GraphicsFix.Download());
             Assert.True(GraphicsFix.Apply(game, out note));
             Assert.Equal(GraphicsFix.Kind.Ours, GraphicsFix.Current(game));
-            Assert.Equal("[Renderer]\nMode=dx8\n", Read(game, Renderer.Ini));
+            Assert.Equal("[Renderer]\nMode=dx8\n", Temp.Read(game, Renderer.Ini));
             Assert.Equal(Dll, File.ReadAllBytes(Path.Combine(game, "d3d8.dll")));
-            Assert.Equal("[General]\n dgVoodooWatermark = false\n", Read(game, "dgVoodoo.conf"));
+            Assert.Equal("[General]\n dgVoodooWatermark = false\n", Temp.Read(game, "dgVoodoo.conf"));
             // The fix turned off again.
             GraphicsFix.Remove(game);
             Assert.Equal(GraphicsFix.Kind.None, GraphicsFix.Current(game));
@@ -118,7 +113,7 @@ namespace JalsaNex.Tests
             Assert.True(GraphicsFix.Apply(game, out note));
             File.WriteAllText(Path.Combine(game, "d3d8.dll"), "changed");
             GraphicsFix.Remove(game);
-            Assert.Equal("mine", Read(game, "dgVoodoo.conf"));
+            Assert.Equal("mine", Temp.Read(game, "dgVoodoo.conf"));
             Assert.Equal(GraphicsFix.Kind.Other, GraphicsFix.Current(game));
         }
 
@@ -134,7 +129,7 @@ namespace JalsaNex.Tests
             Assert.True(Renderer.WriteMode(game, Renderer.Kind.Voodoo));
             Assert.False(Renderer.WriteMode(game, Renderer.Kind.Direct3D8));
             Assert.False(Renderer.WriteVSyncDefault(game));
-            Assert.Equal("[Renderer]\nVSync=0\nMode=dx8\n", Read(game, Renderer.Ini));
+            Assert.Equal("[Renderer]\nVSync=0\nMode=dx8\n", Temp.Read(game, Renderer.Ini));
             Assert.True(Renderer.Supported(game));
             game = Temp.Game();
             Assert.False(Renderer.WriteMode(game, Renderer.Kind.Sachal));
@@ -152,7 +147,7 @@ namespace JalsaNex.Tests
             Assert.False(FrameLimit.Prepare(game, false));
             Assert.Equal("75 FPS, v-sync off: the screen has no 75 Hz", FrameLimit.PrepareRefresh(game, new[] { 60, 144 }, false));
             Assert.Equal("[NewFPSLimiterPatch]\r\nMaxRenderFPS=0\r\n[RefreshRatePatch]\r\nFullScreenRefreshRate=0\r\nFullscreenVSyncMode=0\r\n",
-                Read(game, "IGI2Patch.ini"));
+                Temp.Read(game, "IGI2Patch.ini"));
         }
 
         [Fact]
@@ -162,7 +157,7 @@ namespace JalsaNex.Tests
             Assert.Null(FrameLimit.PrepareRefresh(game, new int[0], false));
             Assert.Equal("165 FPS, v-sync off", FrameLimit.PrepareRefresh(game, new[] { 60, 144 }, false));
             Assert.Null(FrameLimit.PrepareRefresh(game, new[] { 60, 144 }, false));
-            Assert.Contains("FullscreenVSyncMode=0", Read(game, "IGI2Patch.ini"));
+            Assert.Contains("FullscreenVSyncMode=0", Temp.Read(game, "IGI2Patch.ini"));
             Assert.Null(FrameLimit.PrepareRefresh(Patch("0", "0", "1"), new[] { 60 }, false));
             Assert.Equal("unlimited FPS, v-sync off", FrameLimit.PrepareRefresh(Patch("0", "0", "1"), new[] { 60 }, true));
         }

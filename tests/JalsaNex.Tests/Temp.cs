@@ -43,5 +43,10 @@ namespace JalsaNex.Tests
             }
             return game;
         }
+
+        public static string Read(string game, string name)
+        {
+            return File.ReadAllText(Path.Combine(game, name));
+        }
     }
 }
