@@ -25,7 +25,7 @@ namespace JalsaNex
     /// An ini file kept as its lines: [Section], key=value trimmed, ';' starts a comment to the
     /// end of the line, and a later duplicate wins. Sections and keys match with case ignored.
     /// Save writes back every line it did not change with its exact text. The game's files are
-    /// Windows-1252.
+    /// Windows-1252; a mod.ini from the market is UTF-8.
     /// </summary>
     public sealed class IniFile
     {
@@ -46,8 +46,13 @@ namespace JalsaNex
             // A file that is not there reads as empty; Save writes it (FreeCamOption.Set).
             if (!File.Exists(path)) return file;
             string text;
-            // A byte order mark wins over Windows-1252, and Save keeps the encoding that was read.
-            using (StreamReader reader = new StreamReader(path, GameSpy.Text, true))
+            byte[] data = File.ReadAllBytes(path);
+            // A byte order mark wins; else text with valid UTF-8 past ASCII is UTF-8, else
+            // Windows-1252 (as Missions reads). Save keeps the encoding that was read.
+            Encoding guess = Array.Exists(data, b => b >= 0x80) ? new UTF8Encoding(false, true) : GameSpy.Text;
+            try { guess.GetString(data); }
+            catch (ArgumentException) { guess = GameSpy.Text; }
+            using (StreamReader reader = new StreamReader(new MemoryStream(data), guess, true))
             {
                 text = reader.ReadToEnd();
                 file.encoding = reader.CurrentEncoding;

@@ -49,10 +49,11 @@ namespace JalsaNex.Tests
         public void ModIniDescribesTheMod()
         {
             string game = Temp.Game(@"mods\nightops\mod.ini",
-                "; made for the launcher\n[Mod]\nName = Night Ops ; shown in the list\nAuthor=Kim\nVersion=1.2\nDescription=One\\nTwo\n");
+                "; made for the launcher\n[Mod]\nName = Café – Nuit ; shown in the list\nAuthor=Zoë\nVersion=1.2\nDescription=One\\nTwo\n");
             ModInfo mod = Assert.Single(Mods.LoadMods(game));
-            Assert.Equal("Night Ops", mod.Name);
-            Assert.Equal("Kim", mod.Author);
+            // Written as UTF-8 without a byte order mark, as Market.Install writes it.
+            Assert.Equal("Café – Nuit", mod.Name);
+            Assert.Equal("Zoë", mod.Author);
             Assert.Equal("1.2", mod.Version);
             Assert.Equal("One" + Environment.NewLine + "Two", mod.Description);
         }
@@ -75,14 +76,14 @@ namespace JalsaNex.Tests
         {
             Encoding text = Encoding.GetEncoding(1252);
             string path = Path.Combine(Temp.Folder(), "IGI2Patch.ini");
-            File.WriteAllBytes(path, text.GetBytes("; Café  \r\n  [WidescreenPatch] ;x\r\n\tViewportFOVPercent =  90 ; Default 100.\r\nOther=a=b"));
+            File.WriteAllBytes(path, text.GetBytes("; Café  \r\n  [WidescreenPatch] ;x\r\n\tViewportFOVPercent =  90 ; Default 100.\r\nOther=à=b"));
             IniFile ini = IniFile.Load(path);
             IniEntry fov = Assert.Single(ini.Entries(), e => e.Key == "ViewportFOVPercent");
             Assert.Equal("100", fov.Default);
-            Assert.Equal("a=b", ini.Get("widescreenpatch", "other"));
+            Assert.Equal("à=b", ini.Get("widescreenpatch", "other"));
             Assert.True(ini.Set("WidescreenPatch", "ViewportFOVPercent", "120"));
             ini.Save();
-            Assert.Equal(text.GetBytes("; Café  \r\n  [WidescreenPatch] ;x\r\n\tViewportFOVPercent =  120 ; Default 100.\r\nOther=a=b"), File.ReadAllBytes(path));
+            Assert.Equal(text.GetBytes("; Café  \r\n  [WidescreenPatch] ;x\r\n\tViewportFOVPercent =  120 ; Default 100.\r\nOther=à=b"), File.ReadAllBytes(path));
         }
 
         [Fact]
