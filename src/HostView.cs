@@ -561,13 +561,13 @@ namespace JalsaNex
 
         void BanEverywhere(PanelPlayer player)
         {
-            string token = banTokenBox.Text.Trim();
+            string token = banTokenBox.Text.Trim(), url = launcher.Settings.BanUrl;
             string hash = player.HwFull.Length > 0 ? player.HwFull : player.Hwid;
             string reason = "Banned on " + nameBox.Text;
             bool unban = player.HwBanned;
             ThreadPool.QueueUserWorkItem(delegate
             {
-                string answer = unban ? SeltavoBans.Remove(token, hash) : SeltavoBans.Add(token, hash, reason);
+                string answer = unban ? SeltavoBans.Remove(url, token, hash) : SeltavoBans.Add(url, token, hash, reason);
                 launcher.OnUi(delegate { launcher.Status(player.Name + ": " + (answer ?? "done")); });
             });
         }

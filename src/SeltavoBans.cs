@@ -12,15 +12,15 @@ namespace JalsaNex
     {
         public const string DefaultUrl = "https://bans.example/bans/";
 
-        /// <summary>null when it worked, otherwise the error to show.</summary>
-        public static string Add(string token, string hash, string reason)
+        /// <summary>null when it worked, otherwise the error to show. url is Settings.BanUrl: empty means DefaultUrl.</summary>
+        public static string Add(string url, string token, string hash, string reason)
         {
-            return Post("api/add", new Dictionary<string, object> { { "token", token }, { "hash", hash }, { "reason", reason } });
+            return Post(url, "api/add", new Dictionary<string, object> { { "token", token }, { "hash", hash }, { "reason", reason } });
         }
 
-        public static string Remove(string token, string hash)
+        public static string Remove(string url, string token, string hash)
         {
-            return Post("api/remove", new Dictionary<string, object> { { "token", token }, { "hash", hash } });
+            return Post(url, "api/remove", new Dictionary<string, object> { { "token", token }, { "hash", hash } });
         }
 
         /// <summary>
@@ -28,14 +28,17 @@ namespace JalsaNex
         /// their JSON body read, so the service's own error text is preferred over the transport
         /// message.
         /// </summary>
-        static string Post(string path, Dictionary<string, object> body)
+        static string Post(string url, string path, Dictionary<string, object> body)
         {
+            url = (url.Length > 0 ? url : DefaultUrl) + path;
+            // The owner's token goes only to https, or http on this machine.
+            if (!Market.AllowedUrl(url)) return "Only https addresses are used: " + url;
             try
             {
                 // Adds TLS 1.2 to the enabled protocols without removing any, because the
                 // framework may not offer it by default.
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                var request = (HttpWebRequest)WebRequest.Create(DefaultUrl + path);
+                var request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "POST";
                 request.ContentType = "application/json";
                 // Timeout is in milliseconds: 12 seconds.

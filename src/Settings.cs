@@ -34,6 +34,7 @@ namespace JalsaNex
         public string Contact = "";
         public string RelayAddress = "";
         public string BanToken = "";
+        public string BanUrl = "";
 
         /// <summary>
         /// The folder the launcher runs from; a launcher placed in the game folder finds the
@@ -74,6 +75,7 @@ namespace JalsaNex
             settings.Contact = settings.Contact ?? "";
             settings.RelayAddress = settings.RelayAddress ?? "";
             settings.BanToken = settings.BanToken ?? "";
+            settings.BanUrl = settings.BanUrl ?? "";
             return settings;
         }
 

@@ -106,5 +106,23 @@ namespace JalsaNex.Tests
             ServerProcess.Forget(game);
             Assert.False(ServerProcess.IsRunning(game));
         }
+
+        [Fact]
+        public void BansGoToTheBanUrlAndItsOwnErrorComesBack()
+        {
+            string seen = null;
+            using (Loopback server = new Loopback(c =>
+            {
+                seen = c.Request.Url.AbsolutePath + " " + Loopback.Body(c.Request);
+                if (seen.Contains("\"hash\":\"ab\"")) Loopback.Send(c, 200, "{\"ok\":true}");
+                else Loopback.Send(c, 409, "{\"error\":\"That player is already banned.\"}");
+            }))
+            {
+                Assert.Null(SeltavoBans.Add(server.Address, "t", "ab", "Banned on Ours"));
+                Assert.Equal("/api/add {\"token\":\"t\",\"hash\":\"ab\",\"reason\":\"Banned on Ours\"}", seen);
+                Assert.Equal("That player is already banned.", SeltavoBans.Remove(server.Address, "t", "cd"));
+                Assert.Equal("/api/remove {\"token\":\"t\",\"hash\":\"cd\"}", seen);
+            }
+        }
     }
 }
