@@ -251,14 +251,15 @@ namespace JalsaNex
             });
         }
 
-        void Stop()
+        // ended: the server quit by itself, and what it held is let go the same way.
+        void Stop(bool ended = false)
         {
             if (busy || server == null) return;
             Process running = server;
             string game = serverFor;
             Action release = Release();
             Busy();
-            launcher.Status("Stopping your server...");
+            launcher.Status(ended ? "Your server has ended." : "Stopping your server...");
             ThreadPool.QueueUserWorkItem(delegate
             {
                 release();
@@ -267,7 +268,7 @@ namespace JalsaNex
                 launcher.OnUi(delegate
                 {
                     Finish(null, game, null, null, null);
-                    launcher.Status(closed ? "Your server stopped." : "Your server did not close in time and was ended.");
+                    launcher.Status(ended ? "Your server has ended." : closed ? "Your server stopped." : "Your server did not close in time and was ended.");
                 });
             });
         }
@@ -410,8 +411,13 @@ namespace JalsaNex
                 poll.Stop();
                 return;
             }
+            if (server.HasExited)
+            {
+                Stop(true);
+                return;
+            }
             if (!polling) Poll();
-            if (bound != null && !checking && DateTime.UtcNow >= nextCheck && (publicBox.IsChecked == true || relay != null)) Check();
+            if (bound != null && !checking && DateTime.UtcNow >= nextCheck && (publicBox.IsChecked == true || relay != null || gateway != null)) Check();
         }
 
         // The bound address until the log gives it, then the panel's state and new console lines.
@@ -762,7 +768,8 @@ namespace JalsaNex
             return publicAt ?? bound;
         }
 
-        // Whether the master lists a public server, and whether the relay still reaches the port.
+        // Whether the master lists a public server, and whether the relay still reaches the port. The router's lease
+        // is renewed each time, long before it runs out.
         void Check()
         {
             checking = true;
@@ -772,9 +779,15 @@ namespace JalsaNex
             IPEndPoint at = bound;
             bool listed = publicBox.IsChecked == true;
             RelayTunnel tunnel = relay;
+            UpnpGateway router = gateway;
+            int routerAt = routerPort;
             IPEndPoint known = relay != null || external != null ? JoinAt() : null;
             ThreadPool.QueueUserWorkItem(delegate
             {
+                string renewError = null;
+                if (router != null)
+                    try { router.Open(routerAt, at.Address, LeaseSeconds); }
+                    catch (Exception e) when (e is UpnpException || e is SocketException) { renewError = e.Message; router = null; }
                 IPEndPoint join = null;
                 bool? onMaster = null;
                 string error = null;
@@ -788,7 +801,10 @@ namespace JalsaNex
                 launcher.OnUi(delegate
                 {
                     checking = false;
+                    // A port let go meanwhile is closed again.
+                    if (router != null && (held != run || router != gateway)) ThreadPool.QueueUserWorkItem(delegate { CloseRouter(router, routerAt); });
                     if (held != run) return;
+                    if (renewError != null) launcher.Status(renewError);
                     if (listed)
                     {
                         if (known == null) publicAt = join;
