@@ -289,7 +289,7 @@ namespace JalsaNex
                 refreshing = false;
                 Loaded = true;
                 Error = error.Message;
-                if (error.NotMember && asked != null && asked == key) Drop();
+                if (error.NotMember && asked != null && asked == key) Forget();
                 Raise();
             });
         }
@@ -360,11 +360,15 @@ namespace JalsaNex
             Raise();
         }
 
-        /// <summary>Out of the clan: the key and the standing are gone, here and on disk.</summary>
+        /// <summary>
+        /// Out of the clan: the key and the standing are gone, here and on disk, and the list is
+        /// asked for again, since the clan lost a member or was deleted.
+        /// </summary>
         public void Forget()
         {
             Drop();
             Raise();
+            Refresh();
         }
 
         /// <summary>

@@ -357,6 +357,8 @@ namespace JalsaNex {
 				Say("A server address looks like 1.2.3.4:26001.");
 				return;
 			}
+			// Sent as ip:port, the form the server list's addresses take (ClanDirectory.ClanOf).
+			address = Game.ParseAddress(address).ToString();
 
 			Change("server", new Dictionary<string, object> { { "address", address } },
 				address + " is a clan server now.",
