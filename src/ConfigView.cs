@@ -75,6 +75,8 @@ namespace JalsaNex
         private Button capturing;
         private string capturingAction;
         private int capturingSlot;
+        // A right button press taken as the key; its release must not clear the new binding.
+        private bool rightTaken;
         private TextBlock fixText;
         private ComboBox rendererBox;
         private bool showingRenderer;
@@ -476,8 +478,13 @@ namespace JalsaNex
                     button.MouseRightButtonUp += delegate(object sender, MouseButtonEventArgs e)
                     {
                         // While a key is being captured, a right-click is taken as the key itself
-                        // by CaptureMouse, not as a clear.
+                        // by CaptureMouse, not as a clear; so is the release of that press.
                         if (capturing != null) return;
+                        if (rightTaken)
+                        {
+                            rightTaken = false;
+                            return;
+                        }
                         SetKey(action, index, null);
                         e.Handled = true;
                     };
@@ -544,6 +551,7 @@ namespace JalsaNex
         {
             if (capturing == null) return;
             e.Handled = true;
+            rightTaken = e.ChangedButton == MouseButton.Right;
             Take(KeyNames.FromMouse(e.ChangedButton));
         }
 

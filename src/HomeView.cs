@@ -326,11 +326,11 @@ namespace JalsaNex
             }
             // Settings are copied here on the window thread; the worker sees only these copies.
             bool window = windowed();
-            bool fix = launcher.Settings.GraphicsFix;
+            Renderer.Kind renderer = Renderer.Of(launcher.Settings.Renderer, launcher.Settings.GraphicsFix);
             bool unlimited = launcher.Settings.UnlimitedFrames;
             System.Threading.ThreadPool.QueueUserWorkItem(delegate
             {
-                Setup setup = Read(game, window, fix, unlimited);
+                Setup setup = Read(game, window, renderer, unlimited);
                 launcher.OnUi(delegate
                 {
                     // A newer ReadSetup started after this one, so this result is stale.
@@ -348,7 +348,7 @@ namespace JalsaNex
         }
 
         // A folder the launcher cannot read must not take the Home page down.
-        static Setup Read(string game, bool window, bool fix, bool unlimited)
+        static Setup Read(string game, bool window, Renderer.Kind renderer, bool unlimited)
         {
             Setup setup = new Setup();
             List<PluginInfo> found = Safe(() => Mods.LoadPlugins(game)) ?? new List<PluginInfo>();
@@ -360,7 +360,8 @@ namespace JalsaNex
             {
                 GraphicsFix.Kind kind = GraphicsFix.Current(game);
                 if (kind == GraphicsFix.Kind.Other) return "Own d3d8.dll";
-                return fix ? "DirectX 11" : "Direct3D 8";
+                // The renderer as the launch takes it: DX11 and dgVoodoo both give DirectX 11.
+                return renderer == Renderer.Kind.Direct3D8 ? "Direct3D 8" : "DirectX 11";
             });
             setup.Screen = Safe(() =>
             {
