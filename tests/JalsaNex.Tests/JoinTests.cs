@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Microsoft.Win32;
 using Xunit;
 
 namespace JalsaNex.Tests
@@ -74,6 +75,23 @@ namespace JalsaNex.Tests
             Assert.Equal("A-B Neo", Game.CleanName("[A-B] Neo"));
             Assert.Equal("abcdefghijklmnopqrst", Game.CleanName("[NX]abcdefghijklmnopqrstuvw"));
             Assert.Equal("", Game.CleanName(null));
+        }
+
+        [Fact]
+        public void LinksAreRegisteredToOpenThisLauncher()
+        {
+            // Mono keeps HKEY_CURRENT_USER under the home it started with, not the tests' temp one,
+            // so the key is taken out again; the launcher writes it back on its next start.
+            try
+            {
+                Links.Register(@"C:\Games\JalsaNex.exe");
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Classes\igi2"))
+                {
+                    Assert.Equal("", key.GetValue("URL Protocol"));
+                    Assert.Equal("\"C:\\Games\\JalsaNex.exe\" \"%1\"", key.OpenSubKey(@"shell\open\command").GetValue(""));
+                }
+            }
+            finally { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\igi2", false); }
         }
     }
 }

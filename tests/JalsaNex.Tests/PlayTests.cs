@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace JalsaNex.Tests
@@ -192,6 +193,26 @@ namespace JalsaNex.Tests
             string game = Temp.Game("a.RPT", "Exception code: C0000094\r\nFault address: 7C80123A\r\n00400000h 4096 igi2.exe\r\n", "b.RPT", "");
             Assert.Equal("C0000094 at 7C80123A", CrashInfo.FromReport(Path.Combine(game, "a.RPT")).Summary);
             Assert.Equal("Crash", CrashInfo.FromReport(Path.Combine(game, "b.RPT")).Summary);
+        }
+
+        [Fact]
+        public void TheUpdateCheckNamesGameFilesChangedSinceTheUpdate()
+        {
+            string qvm = GraphicsFix.Sha256(Encoding.ASCII.GetBytes("qvm"));
+            string manifest = "7\n" + GraphicsFix.Sha256(Dll) + " 7 d3d8.dll\n" + qvm + " 3 missions/m1/objects.qvm\n" + qvm + " 3 launcher\n";
+            using (Loopback server = new Loopback(c => Loopback.Send(c, c.Request.Url.AbsolutePath == "/manifest.txt" ? 200 : 404, manifest)))
+            {
+                Func<string, string> check = delegate(string game)
+                {
+                    string said = null;
+                    ManualResetEvent done = new ManualResetEvent(false);
+                    Integrity.StartCheck(server.Address, 7, game, delegate(string text) { said = text; done.Set(); }, delegate(Action show) { show(); });
+                    done.WaitOne(2000);
+                    return said;
+                };
+                Assert.Equal("Changed since the update: d3d8.dll, missions/m1/objects.qvm.", check(Temp.Game("d3d8.dll", "MZ d3d9")));
+                Assert.Null(check(Temp.Game("d3d8.dll", "MZ d3d8", @"missions\m1\objects.qvm", "qvm")));
+            }
         }
     }
 }
