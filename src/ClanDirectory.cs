@@ -290,7 +290,7 @@ namespace JalsaNex
                 Loaded = true;
                 Error = error.Message;
                 if (error.NotMember && asked != null && asked == key) Forget();
-                Raise();
+                else Raise();
             });
         }
 
