@@ -549,9 +549,11 @@ namespace JalsaNex
 
         private void CaptureMouse(object sender, MouseButtonEventArgs e)
         {
+            // Any later press clears the mark, so a release that never reached a slot does not
+            // skip the next right-click clear.
+            rightTaken = capturing != null && e.ChangedButton == MouseButton.Right;
             if (capturing == null) return;
             e.Handled = true;
-            rightTaken = e.ChangedButton == MouseButton.Right;
             Take(KeyNames.FromMouse(e.ChangedButton));
         }
 
@@ -834,9 +836,9 @@ namespace JalsaNex
                 return !option.Loaded.Trim().Equals(shown, StringComparison.OrdinalIgnoreCase);
             // Two unreadable values compare as changed, since NaN never equals NaN.
             double was = ToNumber(option.Loaded, double.NaN), now = ToNumber(shown, double.NaN);
-            // Fractions count as changed only beyond 0.004, so 0.755 shown as 76 and written back
+            // Fractions compare as the control shows them, so 0.755 shown as 76 and written back
             // as 0.76 is not a change.
-            return option.Scale > 0 ? Math.Abs(was - now) > 0.004 : was != now;
+            return option.Scale > 0 ? Math.Round(was * option.Scale) != Math.Round(now * option.Scale) : was != now;
         }
 
         private bool Dirty() { foreach (Option option in options) if (Changed(option)) return true; return BindingsChanged(); }

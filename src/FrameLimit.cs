@@ -65,12 +65,13 @@ namespace JalsaNex
                     // A no-cap stays untouched only behind the zoom fix; otherwise the cap takes
                     // the wanted rate the screen lacks.
                     bool fix = value != null && value.Trim() == "0" && ZoomFixed(game); // no-cap relaxes only behind the fix
-                    if (!unlimitedChosen && !fix) ini.Set("NewFPSLimiterPatch", "MaxRenderFPS", wanted.ToString(CultureInfo.InvariantCulture));
+                    bool capped = !unlimitedChosen && !fix;
+                    if (capped) ini.Set("NewFPSLimiterPatch", "MaxRenderFPS", wanted.ToString(CultureInfo.InvariantCulture));
                     SetVSyncOff(ini);
                     ini.Save();
                     // For example, a wanted 75 on a 60/144 screen gives "75 FPS, v-sync off: the
-                    // screen has no 75 Hz", even when the cap kept its no-cap value.
-                    return wanted.ToString(CultureInfo.InvariantCulture) + " FPS, v-sync off: the screen has no " + wanted.ToString(CultureInfo.InvariantCulture) + " Hz";
+                    // screen has no 75 Hz", or "unlimited FPS, ..." when the cap was left alone.
+                    return (capped ? wanted.ToString(CultureInfo.InvariantCulture) : "unlimited") + " FPS, v-sync off: the screen has no " + wanted.ToString(CultureInfo.InvariantCulture) + " Hz";
                 }
                 string value2 = ini.Get(Section, Key);
                 int cap, top = 0;

@@ -169,8 +169,8 @@ namespace JalsaNex {
         private void Deliver(byte[] buffer, int n) {
             IPAddress address = new IPAddress(new[] { buffer[1], buffer[2], buffer[3], buffer[4] });
             int port = Read16(buffer, 5);
-            // Banned addresses are compared as strings, matching how Ban stores them.
-            if (banned.Contains(address.ToString())) return;
+            // Banned addresses are compared as strings, matching how Ban stores them under the lock.
+            lock (gate) if (banned.Contains(address.ToString())) return;
 
             // The key packs the player's address above its 16-bit port, so one address with two
             // ports gives two peers, each with its own local socket.
@@ -314,6 +314,8 @@ namespace JalsaNex {
             // entry and is dropped.
             lock (gate) {
                 probes.Remove(key);
+                // Out of probes, Read can no longer set it.
+                wait.Close();
                 bool answer;
                 if (heard && probeResults.TryGetValue(key, out answer)) {
                     probeResults.Remove(key);

@@ -470,9 +470,9 @@ namespace JalsaNex
                 launcher.OnUi(delegate
                 {
                     List<Action> done;
-                    // GameFolderChanged clears waiting, so a result from the old folder finds no
-                    // entry here and is dropped instead of filling the new cache.
-                    if (!waiting.TryGetValue(key, out done)) return;
+                    // A result from an older folder is dropped instead of filling the new cache, even
+                    // when the new folder already asked for the same key.
+                    if (game != launcher.GameFolder || !waiting.TryGetValue(key, out done)) return;
                     waiting.Remove(key);
                     pictures[key] = loaded;
                     // On a failed read the callbacks are dropped and the null stays cached, so the

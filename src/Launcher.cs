@@ -121,7 +121,7 @@ namespace JalsaNex {
 			Status(done + extra);
 
 			// Only the game itself is watched for crashes.
-			if (process != null && program.Equals("igi2.exe", StringComparison.OrdinalIgnoreCase)) {
+			if (process != null && IsGame(program, arguments)) {
 				Watch(process, started, GameFolder);
 			} else if (process != null) {
 				// A started program that is not watched still holds a process handle, released

@@ -565,8 +565,8 @@ namespace JalsaNex
             // name is not sent twice.
             renameTimer.Stop();
             MyClan mine = clans.Mine;
-            // Only one rename is sent at a time; a change made while one is on its way goes out on
-            // the next call, after the answer.
+            // Only one rename is sent at a time; a change made while one is on its way goes out
+            // after the answer.
             if (mine == null || renaming) return;
             string newName = Clans.BaseName(mine.Clan.Tag, PlayerName());
             // An empty name, or one the clan already holds, is never sent.
@@ -574,7 +574,8 @@ namespace JalsaNex
             renaming = true;
             clans.Run("rename", new Dictionary<string, object> { { "player", newName } },
                 answer => { renaming = false; clans.Use(answer, null);
-                    launcher.Status("Your clan name is now " + Clans.RegisteredGameName(clans.Tag, clans.Mine.Name) + "."); },
+                    launcher.Status("Your clan name is now " + Clans.RegisteredGameName(clans.Tag, clans.Mine.Name) + ".");
+                    RenameInClan(); },
                 error => { renaming = false; launcher.Status("Your clan name stays " + Clans.RegisteredGameName(mine.Clan.Tag, mine.Name) + ": " + error.Message); });
         }
 

@@ -119,6 +119,7 @@ namespace JalsaNex
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
             catch (NotSupportedException) { }
+            catch (FileFormatException) { }
             // Stored after a failure as well, so a broken map is not read again on every redraw.
             lock (Gate) Cache[key] = image;   // a missing picture is not retried
             return image;
@@ -148,20 +149,22 @@ namespace JalsaNex
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var reader = new BinaryReader(stream))
             {
+                Dictionary<string, long[]> index;
                 lock (Gate)
                 {
                     // Only one archive's index is kept, so switching between game folders indexes
-                    // each again.
+                    // each again; this archive's is taken under the lock, before another can replace it.
                     if (indexedArchive != path)
                     {
                         archive = Index(reader);
                         indexedArchive = path;
                     }
+                    index = archive;
                 }
                 long[] chunk;
                 // A body over 64 MB is not read; that limit also keeps the int cast below in
                 // range.
-                if (archive == null || !archive.TryGetValue(name.ToLowerInvariant(), out chunk) || chunk[1] > 64 * 1024 * 1024) return null;
+                if (index == null || !index.TryGetValue(name.ToLowerInvariant(), out chunk) || chunk[1] > 64 * 1024 * 1024) return null;
                 stream.Position = chunk[0];
                 return reader.ReadBytes((int)chunk[1]);
             }

@@ -191,9 +191,8 @@ namespace JalsaNex
                     Badge = badge,
                     BadgeVisibility = badge.Length > 0 ? Visibility.Visible : Visibility.Collapsed
                 };
-                // Once a picture arrives, every row of that map in this list gets it. An older
-                // list whose rows are no longer shown is updated too, with no effect on screen.
-                row.Art = Picture(mission, 480, delegate { foreach (MapRow r in rows) if (Key(r.Mission) == Key(mission)) r.Art = pictures[Key(mission) + "@480"]; });
+                // Once a picture arrives, every row of that map in the list shown then gets it.
+                row.Art = Picture(mission, 480, delegate { foreach (MapRow r in grid.ItemsSource) if (Key(r.Mission) == Key(mission)) r.Art = pictures[Key(mission) + "@480"]; });
                 rows.Add(row);
             }
             grid.ItemsSource = rows;
@@ -238,7 +237,8 @@ namespace JalsaNex
                 var loaded = new ImageBrush(image) { Stretch = Stretch.UniformToFill, Viewbox = new Rect(0, 0.34, 1, 0.66), ViewboxUnits = BrushMappingMode.RelativeToBoundingBox };
                 // Frozen so the brush made on a pool thread can be passed over to the UI thread.
                 loaded.Freeze();
-                launcher.OnUi(delegate { pictures[key] = loaded; ready(); });
+                // A picture of a folder no longer chosen is dropped.
+                launcher.OnUi(delegate { if (game != launcher.GameFolder) return; pictures[key] = loaded; ready(); });
             });
             return null;
         }

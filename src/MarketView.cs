@@ -371,11 +371,11 @@ namespace JalsaNex
                     Badge = Badge(mod),
                     BadgeVisibility = Visibility.Visible
                 };
-                // The picture loads in the background. When it arrives, every row using the same
-                // image URL gets the brush.
+                // The picture loads in the background. When it arrives, every row shown then using
+                // the same image URL gets the brush.
                 row.Art = Picture(mod, 480, delegate
                 {
-                    foreach (MarketRow shown in rows) if (shown.Mod.Image == mod.Image) shown.Art = pictures[mod.Image + "@480"];
+                    foreach (MarketRow shown in grid.ItemsSource) if (shown.Mod.Image == mod.Image) shown.Art = pictures[mod.Image + "@480"];
                 });
                 rows.Add(row);
             }

@@ -30,7 +30,7 @@ namespace JalsaNex
 				foreach (string folder in Directory.GetDirectories(area)) {
 					string qvm = Path.Combine(folder, "mission.qvm");
 					if (!File.Exists(qvm)) continue;
-					MissionInfo info; try { info = Parse(File.ReadAllBytes(qvm)); } catch (IOException) { continue; }
+					MissionInfo info; try { info = Parse(File.ReadAllBytes(qvm)); } catch (IOException) { continue; } catch (UnauthorizedAccessException) { continue; }
 					if (info == null) continue;
 					// Folder is kept relative to the game directory, e.g. "C:\Game\" and
 					// "C:\Game\MISSIONS\a\b" give "MISSIONS\a\b".

@@ -108,10 +108,10 @@ namespace JalsaNex
                 if (path.StartsWith(@"missions\multiplayer\"))
                 {
                     string[] parts = path.Split('\\');
-                    // More than three parts means a file inside a named folder, such as
-                    // missions\multiplayer\x\a.dat. It counts unless that folder is one of the
+                    // A file directly in the folder counts, and so does one inside a named folder,
+                    // such as missions\multiplayer\x\a.dat, unless that folder is one of the
                     // mod's own maps.
-                    if (parts.Length > 3 && !folders.Contains(@"missions\multiplayer\" + parts[2])) { return true; }
+                    if (parts.Length == 3 || !folders.Contains(@"missions\multiplayer\" + parts[2])) { return true; }
                 }
             }
             return false;
@@ -408,14 +408,21 @@ namespace JalsaNex
                 // Only file and access errors are rolled back here. Other exceptions pass on
                 // unchanged.
                 if (!(error is IOException) && !(error is UnauthorizedAccessException)) { throw; }
+                List<StateLine> kept = new List<StateLine>();
                 foreach (StateLine change in done)
                 {
                     // Each move back is tried on its own, so one failure does not stop the rest.
                     try { File.Move(Path.Combine(saved, change.Path), Path.Combine(game, change.Path)); }
-                    catch (IOException) { }
+                    catch (IOException) { kept.Add(change); }
+                    catch (UnauthorizedAccessException) { kept.Add(change); }
                 }
-                TryDelete(StateFile(game, mod.Id));
-                TryDeleteFolder(saved);
+                // An original that could not go back stays saved, and the record keeps it for Disable.
+                if (kept.Count > 0) { WriteState(StateFile(game, mod.Id), kept); }
+                else
+                {
+                    TryDelete(StateFile(game, mod.Id));
+                    TryDeleteFolder(saved);
+                }
                 throw new ModException("Could not keep the original files: " + error.Message);
             }
 

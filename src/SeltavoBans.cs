@@ -47,14 +47,14 @@ namespace JalsaNex
                 var data = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(body));
                 request.ContentLength = data.Length;
                 using (var stream = request.GetRequestStream()) stream.Write(data, 0, data.Length);
-                using (var response = (HttpWebResponse)request.GetResponse()) return Result(response.GetResponseStream());
+                using (var response = (HttpWebResponse)request.GetResponse()) return Result(response.GetResponseStream(), "unexpected reply");
             }
             catch (WebException ex)
             {
                 var response = ex.Response as HttpWebResponse;
                 if (response != null)
                 {
-                    var answer = Result(response.GetResponseStream());
+                    var answer = Result(response.GetResponseStream(), ex.Message);
                     if (answer != null) return answer;
                 }
                 return ex.Message;
@@ -64,10 +64,10 @@ namespace JalsaNex
 
         /// <summary>
         /// Reads {"ok":true} as success, returns "error" when present, otherwise "refused". A body
-        /// that will not parse gives null; on the error path that falls back to the exception
-        /// message.
+        /// that will not parse gives unreadable: "unexpected reply" on success, the exception
+        /// message on the error path.
         /// </summary>
-        static string Result(Stream body)
+        static string Result(Stream body, string unreadable)
         {
             try
             {
@@ -79,7 +79,7 @@ namespace JalsaNex
                     return json.ContainsKey("error") ? Convert.ToString(json["error"]) : "refused";
                 }
             }
-            catch { return null; }
+            catch { return unreadable; }
         }
     }
 }

@@ -72,9 +72,10 @@ namespace JalsaNex
 
         void Changed(string name)
         {
-            // Reads nc twice; a handler removed on another thread between the check and the call
-            // could leave it null.
-            if (nc != null) nc(this, new PropertyChangedEventArgs(name));
+            // Reads nc once, so a handler removed on another thread cannot leave it null between
+            // the check and the call.
+            var handler = nc;
+            if (handler != null) handler(this, new PropertyChangedEventArgs(name));
         }
     }
 

@@ -115,6 +115,7 @@ namespace JalsaNex.Tests
             {
                 seen = c.Request.Url.AbsolutePath + " " + Loopback.Body(c.Request);
                 if (seen.Contains("\"hash\":\"ab\"")) Loopback.Send(c, 200, "{\"ok\":true}");
+                else if (seen.Contains("\"hash\":\"ef\"")) Loopback.Send(c, 200, "<html>Signed out</html>");
                 else Loopback.Send(c, 409, "{\"error\":\"That player is already banned.\"}");
             }))
             {
@@ -122,6 +123,8 @@ namespace JalsaNex.Tests
                 Assert.Equal("/api/add {\"token\":\"t\",\"hash\":\"ab\",\"reason\":\"Banned on Ours\"}", seen);
                 Assert.Equal("That player is already banned.", SeltavoBans.Remove(server.Address, "t", "cd"));
                 Assert.Equal("/api/remove {\"token\":\"t\",\"hash\":\"cd\"}", seen);
+                // A reply that is not the service's JSON is no success.
+                Assert.Equal("unexpected reply", SeltavoBans.Add(server.Address, "t", "ef", "x"));
             }
         }
     }

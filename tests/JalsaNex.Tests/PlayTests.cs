@@ -146,7 +146,7 @@ namespace JalsaNex.Tests
             Directory.CreateDirectory(Path.Combine(game, "plugins"));
             File.WriteAllText(Path.Combine(game, @"plugins\igi2_unified.dll"), "..scope/binocular zoom 60 native steps..");
             Assert.False(FrameLimit.Prepare(game, false));
-            Assert.Equal("75 FPS, v-sync off: the screen has no 75 Hz", FrameLimit.PrepareRefresh(game, new[] { 60, 144 }, false));
+            Assert.Equal("unlimited FPS, v-sync off: the screen has no 75 Hz", FrameLimit.PrepareRefresh(game, new[] { 60, 144 }, false));
             Assert.Equal("[NewFPSLimiterPatch]\r\nMaxRenderFPS=0\r\n[RefreshRatePatch]\r\nFullScreenRefreshRate=0\r\nFullscreenVSyncMode=0\r\n",
                 Temp.Read(game, "IGI2Patch.ini"));
         }
