@@ -905,11 +905,11 @@ namespace JalsaNex
                 else if (file != null && file.Set(option.Section, option.Key, Current(option))
                          && !changed.Contains(file)) changed.Add(file);
                 // The launcher's own settings remember whether the frame rate is unlimited.
-                if (option.File == PatchFile && option.Section == "NewFPSLimiterPatch" && option.Key == "MaxRenderFPS")
+                if (option.File == PatchFile && option.Section == FrameLimit.Section && option.Key == FrameLimit.Key)
                 {
                     // "0" is the Unlimited entry of the frame limit list; -1 follows the monitor,
                     // so it is not unlimited.
-                    launcher.Settings.UnlimitedFrames = Current(option) == "0";
+                    launcher.Settings.UnlimitedFrames = Current(option) == FrameLimit.Unlimited;
                     launcher.Settings.Save();
                 }
             }

@@ -62,7 +62,7 @@ namespace JalsaNex {
                 return FromReport(rpt);
             CrashInfo c = new CrashInfo();
             c.Time = DateTime.Now;
-            string dump = Path.Combine(Reports.CrashDumpFolder, "igi2.exe." + processId + ".dmp");
+            string dump = Path.Combine(Reports.CrashDumpFolder, Game.ExeName + "." + processId + ".dmp");
             if (File.Exists(dump)) c.Code = "Crash (Windows saved a crash dump)";
             else if ((uint)exitCode >= 0xC0000000u) c.Code = "Crashed with 0x"
                 + ((uint)exitCode).ToString("X8", System.Globalization.CultureInfo.InvariantCulture);

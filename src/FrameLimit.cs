@@ -53,20 +53,20 @@ namespace JalsaNex
             {
                 if (screenRates == null || screenRates.Count == 0 || !System.IO.File.Exists(path)) return null;
                 IniFile ini = IniFile.Load(path);
-                string rate = ini.Get("RefreshRatePatch", "FullScreenRefreshRate");
+                string rate = ini.Get(RefreshSection, RefreshKey);
                 int wanted;
                 // Only a positive rate missing from the screen's list is reset; 0 and unparsable
                 // values fall through to the cap check.
                 if (rate != null && int.TryParse(rate.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out wanted)
                     && wanted > 0 && !screenRates.Contains(wanted))
                 {
-                    ini.Set("RefreshRatePatch", "FullScreenRefreshRate", "0");
-                    string value = ini.Get("NewFPSLimiterPatch", "MaxRenderFPS");
+                    ini.Set(RefreshSection, RefreshKey, "0");
+                    string value = ini.Get(Section, Key);
                     // A no-cap stays untouched only behind the zoom fix; otherwise the cap takes
                     // the wanted rate the screen lacks.
-                    bool fix = value != null && value.Trim() == "0" && ZoomFixed(game); // no-cap relaxes only behind the fix
+                    bool fix = value != null && value.Trim() == Unlimited && ZoomFixed(game); // no-cap relaxes only behind the fix
                     bool capped = !unlimitedChosen && !fix;
-                    if (capped) ini.Set("NewFPSLimiterPatch", "MaxRenderFPS", wanted.ToString(CultureInfo.InvariantCulture));
+                    if (capped) ini.Set(Section, Key, wanted.ToString(CultureInfo.InvariantCulture));
                     SetVSyncOff(ini);
                     ini.Save();
                     // For example, a wanted 75 on a 60/144 screen gives "75 FPS, v-sync off: the
@@ -98,10 +98,10 @@ namespace JalsaNex
         // Turns the ini's v-sync request off in place; true when it was on.
         static bool SetVSyncOff(IniFile ini)
         {
-            string vsync = ini.Get("RefreshRatePatch", "FullscreenVSyncMode");
+            string vsync = ini.Get(RefreshSection, VSyncKey);
             // The Set result is returned, so a missing or already-off key reports false and the
             // caller leaves the file unwritten.
-            return vsync != null && vsync.Trim() != "0" && ini.Set("RefreshRatePatch", "FullscreenVSyncMode", "0");
+            return vsync != null && vsync.Trim() != "0" && ini.Set(RefreshSection, VSyncKey, "0");
         }
 
         // Relaxes a manually chosen "no cap" to the monitor rate when the zoom fix is missing.

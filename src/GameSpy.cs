@@ -121,7 +121,7 @@ namespace JalsaNex
         {
             // The list is whole six byte entries followed by "\final\", so the marker counts only
             // where it starts on an entry boundary.
-            return length >= 7 && (length - 7) % 6 == 0 && IsFinal(data, length - 7, length);
+            return length >= final.Length && (length - final.Length) % 6 == 0 && IsFinal(data, length - final.Length, length);
         }
 
         /// <summary>
@@ -289,7 +289,7 @@ namespace JalsaNex
         /// <summary>
         /// Turns off the Windows reporting of Port unreachable on a UDP socket.
         /// </summary>
-        const int SioUdpConnReset = unchecked((int)0x9800000C);
+        internal const int SioUdpConnReset = unchecked((int)0x9800000C);
         const int PollMicroseconds = 20000;         //  20 ms
         const int MaxInFlight = 32;
         const int MaxListBytes = 256 * 1024;        //  the most of the master list that is read

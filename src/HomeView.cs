@@ -213,7 +213,7 @@ namespace JalsaNex
             MissionInfo row = Picked();
             if (row == null) return;
             launcher.Settings.LastMission = row.Id;
-            launcher.Start("igi2.exe", "Level" + row.Id.ToString(System.Globalization.CultureInfo.InvariantCulture) + (windowed() ? " Window" : ""),
+            launcher.Start(Game.ExeName, "Level" + row.Id.ToString(System.Globalization.CultureInfo.InvariantCulture) + (windowed() ? " Window" : ""),
                            "Starting " + row.Name + "...", true);
             List<MissionRow> rows = (List<MissionRow>)missionList.ItemsSource;
             // The rows are rebuilt so that each row's Continue badge follows the new LastMission.
@@ -377,8 +377,8 @@ namespace JalsaNex
             });
             setup.Frames = Safe(() =>
             {
-                string ini = System.IO.Path.Combine(game, "IGI2Patch.ini");
-                string raw = File.Exists(ini) ? IniFile.Load(ini).Get("NewFPSLimiterPatch", "MaxRenderFPS") : null;
+                string ini = System.IO.Path.Combine(game, FrameLimit.File);
+                string raw = File.Exists(ini) ? IniFile.Load(ini).Get(FrameLimit.Section, FrameLimit.Key) : null;
                 int frames;
                 if (raw == null || !int.TryParse(raw.Trim(), System.Globalization.NumberStyles.Integer,
                                                  System.Globalization.CultureInfo.InvariantCulture, out frames))

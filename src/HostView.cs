@@ -104,7 +104,7 @@ namespace JalsaNex
             consoleBox = Xaml.Find<TextBox>(Root, "ConsoleBox");
             banTokenBox = Xaml.Find<TextBox>(Root, "BanTokenBox");
             nameBox.MaxLength = ServerSettings.MaxNameLength;
-            passwordBox.MaxLength = 8;
+            passwordBox.MaxLength = Game.MaxPasswordLength;
             relayAddressBox.Text = launcher.Settings.RelayAddress;
             banTokenBox.Text = launcher.Settings.BanToken;
             relayAddressBox.LostFocus += delegate { Keep(); };

@@ -70,7 +70,7 @@ namespace JalsaNex {
 			var dialog = new OpenFileDialog {
 				Title = "Where is igi2.exe?",
 				Filter = "IGI 2 (igi2.exe)|igi2.exe",
-				FileName = "igi2.exe",
+				FileName = Game.ExeName,
 			};
 			// Only a folder that really holds the game is offered as the start.
 			if (HasGame) { dialog.InitialDirectory = GameFolder; }
@@ -137,7 +137,7 @@ namespace JalsaNex {
 		private string PrepareGraphics(string program, string arguments) {
 			// The same test as IsGame, written out; a dedicated server never gets its renderer or
 			// fix touched.
-			if (!program.Equals("igi2.exe", StringComparison.OrdinalIgnoreCase) || (arguments ?? "").IndexOf("serverdedicated", StringComparison.OrdinalIgnoreCase) >= 0) { return ""; }
+			if (!program.Equals(Game.ExeName, StringComparison.OrdinalIgnoreCase) || (arguments ?? "").IndexOf("serverdedicated", StringComparison.OrdinalIgnoreCase) >= 0) { return ""; }
 			var kind = Renderer.Of(Settings.Renderer, Settings.GraphicsFix);
 			var extra = "";
 			try {
@@ -183,11 +183,11 @@ namespace JalsaNex {
 
 		// The game itself, not a dedicated server.
 		private static bool IsGame(string program, string arguments) {
-			return program.Equals("igi2.exe", StringComparison.OrdinalIgnoreCase) && (arguments ?? "").IndexOf("serverdedicated", StringComparison.OrdinalIgnoreCase) < 0;
+			return program.Equals(Game.ExeName, StringComparison.OrdinalIgnoreCase) && (arguments ?? "").IndexOf("serverdedicated", StringComparison.OrdinalIgnoreCase) < 0;
 		}
 
 		private string PrepareFrameLimit(string program, string arguments) {
-			if (!program.Equals("igi2.exe", StringComparison.OrdinalIgnoreCase) || (arguments ?? "").IndexOf("serverdedicated", StringComparison.OrdinalIgnoreCase) >= 0) { return ""; }
+			if (!program.Equals(Game.ExeName, StringComparison.OrdinalIgnoreCase) || (arguments ?? "").IndexOf("serverdedicated", StringComparison.OrdinalIgnoreCase) >= 0) { return ""; }
 			var note = FrameLimit.Prepare(GameFolder, Settings.UnlimitedFrames) ? " (frame limit: monitor rate)" : "";
 			var refresh = FrameLimit.PrepareRefresh(GameFolder, KeyNames.RefreshRates(), Settings.UnlimitedFrames);
 			// A refresh note, when there is one, replaces the frame-limit note rather than adding

@@ -461,7 +461,7 @@ namespace JalsaNex
             SaveSettings();
             // The second argument asks for windowed mode when the box is checked, and is empty
             // otherwise.
-            launcher.Start("igi2.exe", windowedBox.IsChecked == true ? "Window" : "", "IGI 2 started.", true);
+            launcher.Start(Game.ExeName, windowedBox.IsChecked == true ? "Window" : "", "IGI 2 started.", true);
         }
 
         /// <summary>

@@ -311,7 +311,7 @@ namespace JalsaNex
         {
             // A mission is started by its number as "Level<id>", with " Window" added when
             // windowed play is on.
-            launcher.Start("igi2.exe", "Level" + mission.Id.ToString(CultureInfo.InvariantCulture) + (windowed() ? " Window" : ""),
+            launcher.Start(Game.ExeName, "Level" + mission.Id.ToString(CultureInfo.InvariantCulture) + (windowed() ? " Window" : ""),
                 "Starting " + mission.Name + "...", true);
         }
 

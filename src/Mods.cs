@@ -24,7 +24,7 @@ namespace JalsaNex
         public const string KindOther = "Game files";
 
         /// <summary>Files in a mod's top folder that describe the mod and are not copied into the game.</summary>
-        static readonly string[] ModDocuments = { "mod.ini", "market.ini", "readme.txt", "readme.md", "preview.jpg", "preview.png" };
+        static readonly string[] ModDocuments = { "mod.ini", Market.RecordFile, "readme.txt", "readme.md", "preview.jpg", "preview.png" };
         /// <summary>The order the kinds are listed in.</summary>
         public static readonly string[] KindOrder = { KindMap, KindSingleplayer, KindMultiplayer, KindPlugin, KindOther };
 

@@ -115,7 +115,7 @@ namespace JalsaNex
                     {
                         Group = PluginGroup,
                         Name = plugin.FileName,
-                        Kinds = new List<string> { "Plugins" },
+                        Kinds = new List<string> { Mods.KindPlugin },
                         Sub = Join(owner, plugin.Version),
                         Right = plugin.Enabled ? "" : "in _disabled",
                         Icon = "\uE943",
@@ -125,7 +125,7 @@ namespace JalsaNex
                 }
                 // The free-camera row appears only when the patch's ini file exists in the plugins
                 // folder.
-                if (File.Exists(Path.Combine(game, "plugins\\igi2_unified.ini")))
+                if (File.Exists(Path.Combine(game, FreeCamOption.Ini)))
                     rows.Add(new ModRow
                     {
                         Group = SinglePlayerGroup,

@@ -665,7 +665,7 @@ namespace JalsaNex {
         }
 
         private void Join() {
-            string name = Game.Clean(playerName(), 20);
+            string name = Game.Clean(playerName(), Game.MaxNameLength);
             if (name.Length == 0) { launcher.Error("No name yet", "Type your player name at the bottom first."); return; }
             IPEndPoint address = Game.ParseAddress(addressBox.Text);
             if (address == null) { launcher.Status("Pick a server, or type an address like 1.2.3.4:26001."); addressBox.Focus(); return; }
@@ -678,7 +678,7 @@ namespace JalsaNex {
             // The version 1.3 switch is used only for a server that answered; otherwise it stays
             // off.
             bool client13 = info != null && !info.Offline && Game.IsVersion13(info.Version);
-            launcher.Start("igi2.exe", Game.JoinArguments(address, name, passwordBox.Password, windowed(), client13), "Joining " + title + "...", true);
+            launcher.Start(Game.ExeName, Game.JoinArguments(address, name, passwordBox.Password, windowed(), client13), "Joining " + title + "...", true);
         }
     }
 }

@@ -344,7 +344,7 @@ namespace JalsaNex {
             try {
                 byte[] input = new byte[4];        // SIO_UDP_CONNRESET, false
                 // The input of four zero bytes switches the behaviour off.
-                socket.IOControl(unchecked((int)0x9800000C), input, null);
+                socket.IOControl(GameSpy.SioUdpConnReset, input, null);
             } catch (SocketException) { }
         }
 

@@ -223,7 +223,7 @@ namespace JalsaNex
             text.AppendLine("Game");
             if (Game.IsGameFolder(game))
             {
-                text.AppendLine("  igi2.exe        " + FileLine(Path.Combine(game, "igi2.exe")));
+                text.AppendLine("  igi2.exe        " + FileLine(Path.Combine(game, Game.ExeName)));
                 text.AppendLine("  IGI2Patch.dll   " + FileLine(Path.Combine(game, "IGI2Patch.dll")));
                 text.AppendLine("  d3d8.dll        " + FileLine(Path.Combine(game, "d3d8.dll")));
                 text.AppendLine("  humanplayer.qvm " + FileLine(Path.Combine(game, "HUMANPLAYER\\humanplayer.qvm")));
@@ -667,7 +667,7 @@ namespace JalsaNex
             }
             // A reply from another game, or one without a host name, gives null instead of a
             // server.
-            if (info.Rule("gamename") != "projectigi2r" || info.Rule("hostname").Length == 0) return null;
+            if (info.Rule("gamename") != GameSpy.GameName || info.Rule("hostname").Length == 0) return null;
             info.QueryAddress = from;
             int joinPort = Number(info.Rule("hostport"), 0);
             info.JoinAddress = new IPEndPoint(from.Address, joinPort > 0 && joinPort <= 65535 ? joinPort : from.Port);

@@ -87,7 +87,7 @@ public static class ServerProcess
     // CreateProcess, not Process.Start: Start gives no way to keep the window from taking the focus when it appears.
     public static Process Start(string folder, string arguments)
     {
-        string executable = Path.Combine(folder, "igi2.exe");
+        string executable = Path.Combine(folder, Game.ExeName);
         STARTUPINFO startup = new STARTUPINFO();
         // cb must hold the marshalled size of the structure or CreateProcess rejects it.
         startup.cb = Marshal.SizeOf(typeof(STARTUPINFO));

@@ -10,7 +10,7 @@ namespace JalsaNex
         /// </summary>
         public string Name = "IGI 2 server";
         public string Password = "";
-        public int Port = 26001;
+        public int Port = Game.DefaultServerPort;
         public int MaxPlayers = 16;
         public bool Public = true;
     }

@@ -44,7 +44,7 @@ namespace JalsaNex
                 settings.Name = CleanName(name);
 
             // The password is kept to at most 8 characters.
-            settings.Password = Game.Clean(config.Text("svpassword") ?? "", 8);
+            settings.Password = Game.Clean(config.Text("svpassword") ?? "", Game.MaxPasswordLength);
 
             int value;
             if (config.Number("svport", out value) && value > 0 && value <= 65535)
@@ -63,7 +63,7 @@ namespace JalsaNex
             ServerConfig config = ServerConfig.Load(game) ?? ServerConfig.Empty(game);
             // A name that cleans down to nothing falls back to the default title.
             config.SetText("svname", CleanName(settings.Name).Length > 0 ? CleanName(settings.Name) : "IGI 2 server");
-            config.SetText("svpassword", Game.Clean(settings.Password, 8));
+            config.SetText("svpassword", Game.Clean(settings.Password, Game.MaxPasswordLength));
             config.SetNumber("svport", settings.Port);
             config.SetNumber("maxplayers", Math.Max(MinPlayers, Math.Min(MaxPlayers, settings.MaxPlayers)));
             config.SetNumber("public", settings.Public ? 1 : 0);
@@ -144,7 +144,7 @@ namespace JalsaNex
             IniFile ini = File.Exists(path) ? IniFile.Load(path) : IniFile.Create(path);
 
             // 26180 is used when the ini has no port or one that is not a number from 1 to 65535.
-            port = 26180;
+            port = PanelClient.DefaultPort;
             int value;
             string existing = ini.Get("AdminPanel", "Port");
             if (existing != null && int.TryParse(existing, NumberStyles.None, CultureInfo.InvariantCulture, out value) && value > 0 && value <= 65535)
