@@ -94,8 +94,8 @@ namespace JalsaNex {
 				} else if (action == "rank") {
 					// The button flips the current rank. A moderator is sent moderator=false and
 					// anyone else true, so the same button promotes and demotes.
-					bool rank = !clans.Mine.Clan.Moderators.Contains(member);
-					Change("rank", new Dictionary<string, object> { { "member", member }, { "moderator", rank } }, member + (rank ? " is a moderator now." : " is a member again."));
+					bool makeModerator = !clans.Mine.Clan.Moderators.Contains(member);
+					Change("rank", new Dictionary<string, object> { { "member", member }, { "moderator", makeModerator } }, member + (makeModerator ? " is a moderator now." : " is a member again."));
 				} else if (action == "lead") {
 					if (Dialog.Ask(launcher.Owner, "Make " + member + " the leader?", member + " takes over the clan. You become a moderator.")) {
 						Change("lead", new Dictionary<string, object> { { "member", member } }, member + " leads the clan now.");

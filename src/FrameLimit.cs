@@ -73,7 +73,7 @@ namespace JalsaNex
                     // screen has no 75 Hz", or "unlimited FPS, ..." when the cap was left alone.
                     return (capped ? wanted.ToString(CultureInfo.InvariantCulture) : "unlimited") + " FPS, v-sync off: the screen has no " + wanted.ToString(CultureInfo.InvariantCulture) + " Hz";
                 }
-                string value2 = ini.Get(Section, Key);
+                string capText = ini.Get(Section, Key);
                 int cap, top = 0;
                 bool relaxed = false;
                 // For example, rates 60, 75 and 144 give top 144, so a cap of 165 turns v-sync
@@ -81,7 +81,7 @@ namespace JalsaNex
                 foreach (int r in screenRates) top = Math.Max(top, r);
                 // The assignment inside the condition records which branch matched, so the message
                 // can tell no-cap from a cap above the screen.
-                if (value2 != null && int.TryParse(value2.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out cap)
+                if (capText != null && int.TryParse(capText.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out cap)
                     && ((relaxed = cap == 0 && (unlimitedChosen || ZoomFixed(game))) // relaxable only behind the zoom fix
                         || cap > top)
                     && SetVSyncOff(ini))

@@ -70,10 +70,10 @@ namespace JalsaNex
             string path = folder == null ? null : Path.Combine(folder, "networkconfig.cfg");
             if (path == null || !System.IO.File.Exists(path)) return "";
             // The first matching line wins; a file without one gives "".
-            Regex exact = new Regex(@"^\s*lo\s+playername\s*\(\s*""([^""]*)""", RegexOptions.IgnoreCase);
+            Regex nameLine = new Regex(@"^\s*lo\s+playername\s*\(\s*""([^""]*)""", RegexOptions.IgnoreCase);
             foreach (string line in System.IO.File.ReadAllLines(path, GameSpy.Text))
             {
-                Match m = exact.Match(line);
+                Match m = nameLine.Match(line);
                 if (m.Success) return CleanName(m.Groups[1].Value);
             }
             return "";

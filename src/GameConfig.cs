@@ -53,12 +53,12 @@ namespace JalsaNex
 
             // Each table is described by three header words: where the offsets sit, where the
             // strings sit, and the size of the offset array in bytes.
-            ReadTable(d, U32(d, 12), U32(d, 16), U32(d, 20), config.names);
-            ReadTable(d, U32(d, 28), U32(d, 32), U32(d, 36), config.texts);
+            ReadTable(d, Read32(d, 12), Read32(d, 16), Read32(d, 20), config.names);
+            ReadTable(d, Read32(d, 28), Read32(d, 32), Read32(d, 36), config.texts);
 
             // Code start plus length must lie within the file; a sum past the end is rejected
             // before any statement is read.
-            int code = U32(d, 44), codeLength = U32(d, 48);
+            int code = Read32(d, 44), codeLength = Read32(d, 48);
             if (code + codeLength > d.Length) throw new InvalidDataException("code past the end");
             int offset = code, end = code + codeLength;
             // Every statement opens with 19, the name byte of its function; the loop stops at the
@@ -69,14 +69,14 @@ namespace JalsaNex
                 // many 32-bit offsets.
                 if (offset + 7 > end || d[offset + 2] != 7) throw new InvalidDataException("unknown statement at " + (offset - code));
                 Call call = new Call { Function = config.Name(d[offset + 1]) };
-                int n = U32(d, offset + 3);
+                int n = Read32(d, offset + 3);
                 int[] o = new int[n];
-                for (int i = 0; i < n; i++) o[i] = U32(d, offset + 7 + 4 * i);
+                for (int i = 0; i < n; i++) o[i] = Read32(d, offset + 7 + 4 * i);
                 // The argument block follows the offsets: a 3, a 32-bit length, then the argument
                 // bytes back to back.
                 int block = offset + 7 + 4 * n;
                 if (d[block] != 3) throw new InvalidDataException("no argument block at " + (offset - code));
-                int length = U32(d, block + 1);
+                int length = Read32(d, block + 1);
                 // The stored offsets count from the start of the code, so subtracting this gives
                 // positions inside the block; with code at 100 and the block data at 120, an
                 // offset of 20 is the block's first byte.
@@ -112,7 +112,7 @@ namespace JalsaNex
             // The size is in bytes, four per entry, so a size of 12 means three strings.
             for (int i = 0; i < size / 4; i++)
             {
-                int at = data + U32(d, table + 4 * i);
+                int at = data + Read32(d, table + 4 * i);
                 // Each string is read up to its NUL.
                 int end = Array.IndexOf(d, (byte)0, at);
                 into.Add(Latin1.GetString(d, at, end - at));
@@ -363,7 +363,7 @@ namespace JalsaNex
             Calls.InsertRange(insert, added);
         }
 
-        static int U32(byte[] d, int at) { return BitConverter.ToInt32(d, at); }
+        static int Read32(byte[] d, int at) { return BitConverter.ToInt32(d, at); }
 
         static void Put32(byte[] d, int at, int value) { Buffer.BlockCopy(BitConverter.GetBytes(value), 0, d, at, 4); }
 

@@ -184,14 +184,14 @@ namespace JalsaNex
         {
             MissionRow row = missionList.SelectedItem as MissionRow;
             playMissionButton.IsEnabled = row != null;
-            TextBlock title = Xaml.Find<TextBlock>(Root, "SingleText");
+            TextBlock descriptionText = Xaml.Find<TextBlock>(Root, "SingleText");
             Border art = Xaml.Find<Border>(Root, "SingleArt");
             if (row == null)
             {
                 Text("SingleLabel", "SINGLE PLAYER");
                 Text("SingleTitle", loadedFor == null ? "IGI 2: Covert Strike" : "Campaign");
-                title.Text = loadedFor == null ? "Pick your game folder (igi2.exe) in Settings, Game." : "No missions found in this game folder.";
-                title.Visibility = Visibility.Visible;
+                descriptionText.Text = loadedFor == null ? "Pick your game folder (igi2.exe) in Settings, Game." : "No missions found in this game folder.";
+                descriptionText.Visibility = Visibility.Visible;
                 art.Background = null;
                 return;
             }
@@ -201,8 +201,8 @@ namespace JalsaNex
             string description = row.Mission.Description.Trim();
             // A description that only repeats the mission name is hidden.
             bool described = description.Length > 0 && !description.Equals(row.Name, StringComparison.CurrentCultureIgnoreCase);
-            title.Text = described ? description : "";
-            title.Visibility = described ? Visibility.Visible : Visibility.Collapsed;
+            descriptionText.Text = described ? description : "";
+            descriptionText.Visibility = described ? Visibility.Visible : Visibility.Collapsed;
             MissionInfo mission = row.Mission;
             art.Background = Picture("hero:" + mission.Folder, game => MapArt.LoadMission(game, mission.Id, mission.Folder, 1600),
                                       brush => { if (Picked() == mission) art.Background = brush; });
@@ -210,15 +210,15 @@ namespace JalsaNex
 
         void PlayMission()
         {
-            MissionInfo row = Picked();
-            if (row == null) return;
-            launcher.Settings.LastMission = row.Id;
-            launcher.Start(Game.ExeName, "Level" + row.Id.ToString(System.Globalization.CultureInfo.InvariantCulture) + (windowed() ? " Window" : ""),
-                           "Starting " + row.Name + "...", true);
+            MissionInfo mission = Picked();
+            if (mission == null) return;
+            launcher.Settings.LastMission = mission.Id;
+            launcher.Start(Game.ExeName, "Level" + mission.Id.ToString(System.Globalization.CultureInfo.InvariantCulture) + (windowed() ? " Window" : ""),
+                           "Starting " + mission.Name + "...", true);
             List<MissionRow> rows = (List<MissionRow>)missionList.ItemsSource;
             // The rows are rebuilt so that each row's Continue badge follows the new LastMission.
             // The mission just started stays selected.
-            ShowMissionRows(rows.Select(r => r.Mission).ToList(), row.Id); // Move the Continue badge.
+            ShowMissionRows(rows.Select(r => r.Mission).ToList(), mission.Id); // Move the Continue badge.
         }
 
         void ShowMultiplayer()

@@ -39,7 +39,7 @@ namespace JalsaNex
 
         // The last archive indexed, and its index.
         private static string indexedArchive;
-        private static Dictionary<string, long[]> archive;
+        private static Dictionary<string, long[]> archiveIndex;
 
         /// <summary>
         /// Lowercase letters and digits only: "Forest Raid" and "forest_raid" both become
@@ -156,10 +156,10 @@ namespace JalsaNex
                     // each again; this archive's is taken under the lock, before another can replace it.
                     if (indexedArchive != path)
                     {
-                        archive = Index(reader);
+                        archiveIndex = Index(reader);
                         indexedArchive = path;
                     }
-                    index = archive;
+                    index = archiveIndex;
                 }
                 long[] chunk;
                 // A body over 64 MB is not read; that limit also keeps the int cast below in

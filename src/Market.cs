@@ -95,11 +95,11 @@ namespace JalsaNex
 
                 var conflicts = Value(entry, "conflicts") as System.Collections.IEnumerable;
                 if (conflicts != null && !(conflicts is string))
-                    foreach (object value2 in conflicts)
+                    foreach (object conflict in conflicts)
                     {
                         // Slashes become backslashes so list entries written with either separator
                         // compare as Windows paths.
-                        string item = Convert.ToString(value2, CultureInfo.InvariantCulture).Replace('/', '\\').Trim();
+                        string item = Convert.ToString(conflict, CultureInfo.InvariantCulture).Replace('/', '\\').Trim();
                         // Rooted paths and any ".." are dropped, since Conflicts joins these paths
                         // onto the game folder.
                         if (item.Length > 0 && !Path.IsPathRooted(item) && item.IndexOf("..", StringComparison.Ordinal) < 0)

@@ -546,11 +546,11 @@ namespace JalsaNex
 
         void ShowProgress(string state, long done, long total)
         {
-            bool unpacking = state == "Putting files in place";
+            bool placingFiles = state == "Putting files in place";
             Text("ProgressText", state);
-            // While unpacking, progress is counted in files. Otherwise it is counted in bytes. A
+            // While putting files in place, progress is counted in files. Otherwise it is counted in bytes. A
             // total of zero or less shows no numbers and an empty bar.
-            Text("ProgressNumbers", total <= 0 ? "" : unpacking ? done + " of " + total + " files" : Market.Size(done) + " of " + Market.Size(total));
+            Text("ProgressNumbers", total <= 0 ? "" : placingFiles ? done + " of " + total + " files" : Market.Size(done) + " of " + Market.Size(total));
             ((ProgressBar)Root.FindName("Progress")).Value = total > 0 ? (double)done / total : 0;
         }
 

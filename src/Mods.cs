@@ -429,7 +429,7 @@ namespace JalsaNex
             try
             {
                 int total = mod.Files.Count;
-                int done2 = 0;
+                int copied = 0;
                 foreach (StateLine change in changes)
                 {
                     if (change.Kind != "file") { continue; }
@@ -442,7 +442,7 @@ namespace JalsaNex
                     // made, for example across drives, a full copy is made.
                     if (!CreateHardLink(target, source, IntPtr.Zero)) { File.Copy(source, target, true); }
                     // The count covers files only, not "dir" lines, so it ends at mod.Files.Count.
-                    if (progress != null) { progress(++done2, total); }
+                    if (progress != null) { progress(++copied, total); }
                 }
             }
             catch (Exception error)
@@ -525,10 +525,10 @@ namespace JalsaNex
             if (source.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) && File.Exists(source))
             {
                 string disabled = Path.Combine(Path.Combine(game, "plugins"), DisabledFolder);
-                string disabledName = Path.Combine(disabled, Path.GetFileName(source));
-                if (File.Exists(disabledName) || File.Exists(Path.Combine(Path.Combine(game, "plugins"), Path.GetFileName(source)))) { throw new ModException("A plugin named " + Path.GetFileName(source) + " is already there."); }
+                string disabledPath = Path.Combine(disabled, Path.GetFileName(source));
+                if (File.Exists(disabledPath) || File.Exists(Path.Combine(Path.Combine(game, "plugins"), Path.GetFileName(source)))) { throw new ModException("A plugin named " + Path.GetFileName(source) + " is already there."); }
                 Directory.CreateDirectory(disabled);
-                File.Copy(source, disabledName);
+                File.Copy(source, disabledPath);
                 return Path.GetFileNameWithoutExtension(source);
             }
 

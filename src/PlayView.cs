@@ -209,14 +209,14 @@ namespace JalsaNex {
             foreach (IPEndPoint favourite in favourites) if (!addresses.Contains(favourite)) addresses.Add(favourite);
             // A server may have registered with an address that is unreachable from here. Each entry is asked
             // at the address that can be reached, and the listed one is remembered for its answer.
-            IPAddress localSubnetIp = addresses.Count > 0 ? ServerListing.CachedPublicAddress() : null;
-            IPAddress downloadFrom = ServerSetup.InternetAddress();
-            Dictionary<IPEndPoint, IPEndPoint> insideOf = new Dictionary<IPEndPoint, IPEndPoint>();
+            IPAddress ownPublic = addresses.Count > 0 ? ServerListing.CachedPublicAddress() : null;
+            IPAddress ownLan = ServerSetup.InternetAddress();
+            Dictionary<IPEndPoint, IPEndPoint> listedFor = new Dictionary<IPEndPoint, IPEndPoint>();
             for (int i = 0; i < addresses.Count; i++) {
-                IPEndPoint polled = ServerListing.Reachable(addresses[i], localSubnetIp, downloadFrom);
-                // insideOf maps the polled address back to the listed one, so an answer arriving
+                IPEndPoint polled = ServerListing.Reachable(addresses[i], ownPublic, ownLan);
+                // listedFor maps the polled address back to the listed one, so an answer arriving
                 // from the reachable address can be credited to the entry it came from.
-                if (polled != addresses[i]) { insideOf[polled] = addresses[i]; addresses[i] = polled; }
+                if (polled != addresses[i]) { listedFor[polled] = addresses[i]; addresses[i] = polled; }
             }
             HashSet<IPEndPoint> answered = new HashSet<IPEndPoint>();
             int replies = 0;
@@ -226,7 +226,7 @@ namespace JalsaNex {
                 GameSpy.QueryServers(addresses, 2000, delegate(ServerInfo info) {
                     if (answered.Add(info.QueryAddress)) replies++;
                     IPEndPoint listed;
-                    if (insideOf.TryGetValue(info.QueryAddress, out listed)) {
+                    if (listedFor.TryGetValue(info.QueryAddress, out listed)) {
                         info.ListedAddress = listed;
                         // Both addresses count as answered, so a favourite stored under its listed
                         // address is not also given an extra "No answer" row below.
@@ -315,14 +315,14 @@ namespace JalsaNex {
         private ServerRow Row(ServerInfo info) {
             // A version containing "nxp" in any case gets the brighter Text2 colour; every other
             // version is drawn in Text3.
-            bool mine = info.Version.IndexOf("nxp", StringComparison.OrdinalIgnoreCase) >= 0;
+            bool withPlugin = info.Version.IndexOf("nxp", StringComparison.OrdinalIgnoreCase) >= 0;
             return Fill(new ServerRow {
                 Info = info,
                 Name = info.Name,
                 // "Your server" marks a server that was listed under one address and answered on another.
                 Sub = info.Offline ? "No answer" : (info.ListedAddress != null ? "Your server  ·  " : "") + info.Map + (info.Mode.Length > 0 ? "  ·  " + info.Mode : ""),
                 Version = info.Version, VersionVisibility = info.Version.Length > 0 ? Visibility.Visible : Visibility.Collapsed,
-                VersionFore = Xaml.Brush(mine ? "Text2" : "Text3"),
+                VersionFore = Xaml.Brush(withPlugin ? "Text2" : "Text3"),
                 Players = info.Offline ? "" : info.NumPlayers + " / " + info.MaxPlayers,
                 PlayerNames = info.Offline ? null : info.PlayerNames(16),
                 FillWidth = info.MaxPlayers > 0 ? BarWidth * Math.Min(1, (double)info.NumPlayers / info.MaxPlayers) : 0,
@@ -515,10 +515,10 @@ namespace JalsaNex {
             // The star goes on the server's query address when the typed text matches a known
             // server's join address, so it matches the key IsFavourite and the refresh use.
             IPEndPoint key = info != null ? info.QueryAddress : address;
-            string key_text = Format(key);
+            string keyText = Format(key);
             List<string> starred = launcher.Settings.Favourites;
-            if (starred.Contains(key_text)) { starred.Remove(key_text); launcher.Status(key_text + " removed from favourites."); }
-            else { starred.Add(key_text); launcher.Status(key_text + " added to favourites."); }
+            if (starred.Contains(keyText)) { starred.Remove(keyText); launcher.Status(keyText + " removed from favourites."); }
+            else { starred.Add(keyText); launcher.Status(keyText + " added to favourites."); }
             launcher.Settings.Save();
             ShowServers();
             UpdateFavouriteButton();

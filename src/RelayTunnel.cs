@@ -42,7 +42,7 @@ namespace JalsaNex {
         private readonly Dictionary<uint, bool> probeResults = new Dictionary<uint, bool>();
         private readonly IPEndPoint server;
         private readonly int gamePort;
-        private readonly bool list;
+        private readonly bool listed;
         private readonly string master;
         private readonly Socket tunnel;
         private volatile bool stopping;
@@ -50,9 +50,9 @@ namespace JalsaNex {
         public long PacketsIn, PacketsOut;
 
         private RelayTunnel(IPEndPoint relay, IPEndPoint server, int gamePort,
-                            bool list, string master) {
+                            bool listed, string master) {
             Relay = relay; this.server = server; this.gamePort = gamePort;
-            this.list = list; this.master = master ?? "";
+            this.listed = listed; this.master = master ?? "";
             // A fresh random token per tunnel identifies us to the relay across address changes.
             using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(token);
 
@@ -64,8 +64,8 @@ namespace JalsaNex {
         /// <summary>Opens the tunnel and waits for the relay to answer. Throws RelayException on
         /// no answer inside the time limit, or on an explicit refusal.</summary>
         public static RelayTunnel Open(IPEndPoint relay, IPEndPoint server, int gamePort,
-                                       bool list, string master, int timeoutMs) {
-            RelayTunnel t = new RelayTunnel(relay, server, gamePort, list, master);
+                                       bool listed, string master, int timeoutMs) {
+            RelayTunnel t = new RelayTunnel(relay, server, gamePort, listed, master);
             t.Start();
             // PublicPort zero after the event means the relay refused rather than answered; the
             // refusal text is read before Dispose.
@@ -78,9 +78,9 @@ namespace JalsaNex {
         }
 
         private void Start() {
-            Thread(Read, "relay tunnel");
-            Thread(Pump, "relay players");
-            Thread(delegate() {
+            StartThread(Read, "relay tunnel");
+            StartThread(Pump, "relay players");
+            StartThread(delegate() {
                 // keep registering; re-registering is how NAT rebinding is survived. Until the
                 // relay has answered, it is asked four times as often.
                 while (!stopping) {
@@ -93,21 +93,21 @@ namespace JalsaNex {
             }, "relay hello");
         }
 
-        private static void Thread(ThreadStart body, string name) {
+        private static void StartThread(ThreadStart body, string name) {
             System.Threading.Thread t = new System.Threading.Thread(body);
             t.IsBackground = true; t.Name = name; t.Start();
         }
 
         private void Hello() {
-            byte[] key = Encoding.ASCII.GetBytes(master);
+            byte[] masterBytes = Encoding.ASCII.GetBytes(master);
             // Layout: 'H', version, token (2-17), list flag (18), game port big-endian (19-20),
-            // then the master key in ASCII from 21.
-            byte[] pkt = new byte[21 + key.Length];
+            // then the master address in ASCII from 21.
+            byte[] pkt = new byte[21 + masterBytes.Length];
             pkt[0] = (byte)'H'; pkt[1] = Version;
             Buffer.BlockCopy(token, 0, pkt, 2, 16);
-            pkt[18] = (byte)(list ? 1 : 0);
+            pkt[18] = (byte)(listed ? 1 : 0);
             pkt[19] = (byte)(gamePort >> 8); pkt[20] = (byte)gamePort;
-            Buffer.BlockCopy(key, 0, pkt, 21, key.Length);
+            Buffer.BlockCopy(masterBytes, 0, pkt, 21, masterBytes.Length);
             Send(pkt);
         }
 

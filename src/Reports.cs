@@ -456,14 +456,14 @@ namespace JalsaNex
                 : crash.Time.ToString("dddd d MMMM yyyy, HH:mm", CultureInfo.CurrentCulture);
             Xaml.Find<TextBlock>(Root, "CrashGlyph").Text = crash == null ? "\uE73E" : "\uE7BA";
 
-            HashSet<string> taken = new HashSet<string>();
+            HashSet<string> unticked = new HashSet<string>();
             // Files the player unticked stay unticked after a refresh. A newly found file starts
             // ticked.
-            foreach (ReportFileRow r in rows) if (!r.Include) taken.Add(r.Name);
+            foreach (ReportFileRow r in rows) if (!r.Include) unticked.Add(r.Name);
             rows.Clear();
             foreach (ReportFile f in Reports.Candidates(launcher.HasGame ? launcher.GameFolder : null))
             {
-                rows.Add(new ReportFileRow { File = f, Name = f.Name, Note = f.Note, Size = FormatSize(f.Size), Include = !taken.Contains(f.Name) });
+                rows.Add(new ReportFileRow { File = f, Name = f.Name, Note = f.Note, Size = FormatSize(f.Size), Include = !unticked.Contains(f.Name) });
             }
             // The list is a plain List, so the source is cleared and set again to make the ListBox
             // redraw the new rows.

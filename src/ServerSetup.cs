@@ -258,9 +258,9 @@ namespace JalsaNex
 
                 // hostent: name and aliases, then the address type and length, then the address table, at offset 12 on a
                 // 32-bit machine and 24 on a 64-bit one, where the table is aligned to eight bytes.
-                int locals = IntPtr.Size * 2 + 4;
+                int tableOffset = IntPtr.Size * 2 + 4;
                 if (IntPtr.Size == 8)
-                    locals = 24;
+                    tableOffset = 24;
 
                 short family = Marshal.ReadInt16(host, IntPtr.Size * 2);
                 short length = Marshal.ReadInt16(host, IntPtr.Size * 2 + 2);
@@ -268,7 +268,7 @@ namespace JalsaNex
                 if (family != 2 || length != 4)
                     return order;                           // IPv4 only.
 
-                IntPtr table = Marshal.ReadIntPtr(host, locals);
+                IntPtr table = Marshal.ReadIntPtr(host, tableOffset);
                 // The table ends with a null pointer; at most 64 entries are read.
                 for (int index = 0; index < 64; index++)
                 {
