@@ -128,8 +128,7 @@ namespace JalsaNex
         public static string Clean(string text, int maxLength)
         {
             StringBuilder sb = new StringBuilder();
-            string input = text ?? "";
-            foreach (char c in input)
+            foreach (char c in text ?? "")
             {
                 if (c < 32 || c == '"') continue; // control characters, '"' breaks the quoting
                 sb.Append(c);

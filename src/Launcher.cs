@@ -74,8 +74,7 @@ namespace JalsaNex {
 			};
 			// Only a folder that really holds the game is offered as the start.
 			if (HasGame) { dialog.InitialDirectory = GameFolder; }
-			var ok = dialog.ShowDialog(Owner);
-			if (ok != true) { return false; }
+			if (dialog.ShowDialog(Owner) != true) { return false; }
 			SetGameFolder(Path.GetDirectoryName(dialog.FileName));
 			return true;
 		}

@@ -58,8 +58,7 @@ namespace JalsaNex
             if (game == null || key.Length == 0) return null;
 
             // A multiplayer mission of that name first, then a base game map by its number, then a folder of that name.
-            var missions = MissionsOf(game);
-            foreach (MissionInfo mission in missions)
+            foreach (MissionInfo mission in MissionsOf(game))
                 if (mission.Multiplayer && (Key(mission.Name) == key || mission.FolderName == key)) return LoadMission(game, mission.Id, mission.Folder, width);
 
             int number;

@@ -76,11 +76,9 @@ namespace JalsaNex
                     mod.Download = Text(download, "url");
                     // Lower-cased here because Download compares against a lower-case hex digest.
                     mod.Sha256 = Text(download, "sha256").ToLowerInvariant();
-                    long size;
                     // A missing, signed or non-numeric size leaves 0, which Problem rejects for
                     // downloads.
-                    long.TryParse(Text(download, "size"), NumberStyles.None, CultureInfo.InvariantCulture, out size);
-                    mod.Size = size;
+                    long.TryParse(Text(download, "size"), NumberStyles.None, CultureInfo.InvariantCulture, out mod.Size);
                 }
                 var requires = Value(entry, "requires") as Dictionary<string, object>;
                 if (requires != null) mod.RequiresSeltavo = Text(requires, "seltavo");
@@ -88,8 +86,7 @@ namespace JalsaNex
                 if (nexus != null)
                 {
                     // A failed parse leaves 0.
-                    int modId; int.TryParse(Text(nexus, "mod"), NumberStyles.None, CultureInfo.InvariantCulture, out modId);
-                    mod.NexusMod = modId;
+                    int.TryParse(Text(nexus, "mod"), NumberStyles.None, CultureInfo.InvariantCulture, out mod.NexusMod);
                     mod.NexusFile = Text(nexus, "file");
                 }
 

@@ -167,8 +167,6 @@ namespace JalsaNex
             foreach (var k in new[] { "" }.Concat(Mods.KindOrder))
             {
                 if (k.Length > 0 && !present.Contains(k)) continue;
-                // Each chip's handler needs its own copy of the loop value.
-                var value = k;
                 var chip = new RadioButton
                 {
                     Content = k.Length > 0 ? k : "All",
@@ -177,7 +175,7 @@ namespace JalsaNex
                     IsChecked = k == kind
                 };
                 // Checking a chip reloads, which rebuilds the chips and so replaces this one.
-                chip.Checked += delegate { kind = value; Reload(); };
+                chip.Checked += delegate { kind = k; Reload(); };
                 chips.Add(chip);
             }
             kindChips.ItemsSource = chips;

@@ -59,8 +59,7 @@ namespace JalsaNex
             string cookie;
             // The password travels form-encoded, so characters like & or = cannot split it into
             // extra fields; a null password is sent as empty.
-            string answer = Send("POST", "/api/login", "password=" + Uri.EscapeDataString(password ?? ""), out cookie);
-            Dictionary<string, object> data = Json.Object(answer);
+            Dictionary<string, object> data = Json.Object(Send("POST", "/api/login", "password=" + Uri.EscapeDataString(password ?? ""), out cookie));
             if (!Json.Bool(data, "ok"))
                 throw new PanelException(Json.Text(data, "msg", "The panel refused the password."));
             // A successful answer without a usable cookie still fails, because every later request

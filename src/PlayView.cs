@@ -237,7 +237,7 @@ namespace JalsaNex {
             }
             // A favourite that did not answer gets a row anyway - otherwise a refresh would just take it away.
             foreach (IPEndPoint favourite in favourites)
-                if (!answered.Contains(favourite)) { ServerInfo quiet = ServerInfo.NoAnswer(favourite); received(quiet); }
+                if (!answered.Contains(favourite)) received(ServerInfo.NoAnswer(favourite));
             if (masterError != null) result = "Could not get the server list from " + master + " (" + masterError + ")." + (favourites.Count > 0 ? " Showing your favourites." : "");
             else if (addresses.Count == 0) result = master + " lists no servers.";
             else result = replies + " of " + addresses.Count + " servers answered (" + fromMaster + " from " + master + ").";
@@ -252,7 +252,7 @@ namespace JalsaNex {
                     // is cleared first, so a server the master no longer lists drops out. Without
                     // the master, earlier rows stay and each answered address replaces its older
                     // entry instead of adding a second one.
-                    foreach (ServerInfo info in snapshot) { ServerInfo fresh = info; servers.RemoveAll(delegate(ServerInfo server) { return server.QueryAddress.Equals(fresh.QueryAddress); }); servers.Add(info); }
+                    foreach (ServerInfo info in snapshot) { servers.RemoveAll(delegate(ServerInfo server) { return server.QueryAddress.Equals(info.QueryAddress); }); servers.Add(info); }
                     ShowServers();
                 }
                 if (ServersChanged != null) ServersChanged();
