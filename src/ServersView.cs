@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Threading;
 using System.Windows;
 using System.Windows.Media;
 
@@ -54,27 +53,13 @@ namespace JalsaNex
         /// </summary>
         string country = "";
 
-        PropertyChangedEventHandler nc;
-
-        public event PropertyChangedEventHandler PropertyChanged
-        {
-            // Lock-free add: retries Combine until no other thread has swapped the handler in
-            // between.
-            add { var old = nc; PropertyChangedEventHandler now; do { now = old;
-                var wanted = (PropertyChangedEventHandler)Delegate.Combine(now, value);
-                old = Interlocked.CompareExchange(ref nc, wanted, now);
-            } while (!ReferenceEquals(old, now)); }
-            remove { var old = nc; PropertyChangedEventHandler now; do { now = old;
-                var wanted = (PropertyChangedEventHandler)Delegate.Remove(now, value);
-                old = Interlocked.CompareExchange(ref nc, wanted, now);
-            } while (!ReferenceEquals(old, now)); }
-        }
+        public event PropertyChangedEventHandler PropertyChanged;
 
         void Changed(string name)
         {
-            // Reads nc once, so a handler removed on another thread cannot leave it null between
-            // the check and the call.
-            var handler = nc;
+            // Reads PropertyChanged once, so a handler removed on another thread cannot leave it
+            // null between the check and the call.
+            var handler = PropertyChanged;
             if (handler != null) handler(this, new PropertyChangedEventArgs(name));
         }
     }
