@@ -242,8 +242,8 @@ namespace JalsaNex
         }
 
         /// <summary>
-        /// The float's four bytes follow the 11 with no closing NUL, giving the six bytes Read
-        /// expects.
+        /// The float's four bytes follow the 11, and the array's last byte stays the closing NUL,
+        /// giving the six bytes Read expects.
         /// </summary>
         public static byte[] FloatArgument(float value)
         {

@@ -3,11 +3,11 @@ using System.Windows;
 
 namespace JalsaNex
 {
-    /// <summary>One row of the Mods tab: a header for a kind of files or one mod.</summary>
+    /// <summary>One row of the Mods tab: a mod, a plugin or an option.</summary>
     public sealed class ModRow
     {
         /// <summary>
-        /// Set on a kind header row.
+        /// The section the row is listed under.
         /// </summary>
         public string Group { get; set; }
         public string Name { get; set; }
