@@ -405,7 +405,7 @@ namespace JalsaNex
             setup.MapMods = mods.Count(m =>
             {
                 List<string> kinds = Safe(() => Mods.Kinds(m));
-                return kinds != null && kinds.Contains("Maps");
+                return kinds != null && kinds.Contains(Mods.KindMap);
             });
             return setup;
         }
